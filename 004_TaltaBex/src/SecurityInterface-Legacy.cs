@@ -1,0 +1,426 @@
+using System;
+using System.IO;
+using System.Reflection;
+using System.Reflection.Emit;
+using System.Collections.Generic;
+using System.Security.Cryptography;
+namespace TaltaBex
+{
+  public class CyteTroLegacy : CyteTroBase
+  {
+    private string GetEffectivePassword(bool useDefaultPassword, string password)
+    {
+      string result = string.Empty;
+      if (useDefaultPassword)
+      {
+        result = this.defaultPassword;
+      }
+      else if (password != null)
+      {
+        result = password;
+      }
+      return result;
+    }
+
+    public override string Encrypt(string plainText, bool useDefaultPassword, string password)
+    {
+      string result;
+      if (global::nnlqfn.nnlqfm(plainText))
+      {
+        result = string.Empty;
+      }
+      else
+      {
+        string text = this.GetEffectivePassword(useDefaultPassword, password);
+        this.ValidatePassword(text);
+        Rfc2898DeriveBytes rfc2898DeriveBytes = new Rfc2898DeriveBytes(text, 8);
+        byte[] bytes = global::nnlqfr.nnlqfm().GetBytes(plainText);
+        MemoryStream memoryStream = new MemoryStream();
+        try
+        {
+          CryptoStream cryptoStream = new CryptoStream(memoryStream, this.CreateRijndael(rfc2898DeriveBytes).CreateEncryptor(), CryptoStreamMode.Write);
+          try
+          {
+            memoryStream.Write(rfc2898DeriveBytes.Salt, 0, rfc2898DeriveBytes.Salt.Length);
+            cryptoStream.Write(bytes, 0, bytes.Length);
+            cryptoStream.FlushFinalBlock();
+            result = Convert.ToBase64String(memoryStream.ToArray());
+          }
+          finally
+          {
+            if (cryptoStream != null)
+            {
+              ((IDisposable)cryptoStream).Dispose();
+            }
+          }
+        }
+        finally
+        {
+          if (memoryStream != null)
+          {
+            ((IDisposable)memoryStream).Dispose();
+          }
+        }
+      }
+      return result;
+    }
+
+    public override byte[] Encrypt(byte[] plainBytes, bool useDefaultPassword, string password)
+    {
+      byte[] result;
+      if (plainBytes == null || plainBytes.Length == 0)
+      {
+        result = plainBytes;
+      }
+      else
+      {
+        string text = this.GetEffectivePassword(useDefaultPassword, password);
+        this.ValidatePassword(text);
+        Rfc2898DeriveBytes rfc2898DeriveBytes = new Rfc2898DeriveBytes(text, 8);
+        MemoryStream memoryStream = new MemoryStream();
+        try
+        {
+          CryptoStream cryptoStream = new CryptoStream(memoryStream, this.CreateRijndael(rfc2898DeriveBytes).CreateEncryptor(), CryptoStreamMode.Write);
+          try
+          {
+            memoryStream.Write(rfc2898DeriveBytes.Salt, 0, rfc2898DeriveBytes.Salt.Length);
+            cryptoStream.Write(plainBytes, 0, plainBytes.Length);
+            cryptoStream.FlushFinalBlock();
+            result = memoryStream.ToArray();
+          }
+          finally
+          {
+            if (cryptoStream != null)
+            {
+              ((IDisposable)cryptoStream).Dispose();
+            }
+          }
+        }
+        finally
+        {
+          if (memoryStream != null)
+          {
+            ((IDisposable)memoryStream).Dispose();
+          }
+        }
+      }
+      return result;
+    }
+
+    public override string Decrypt(string plainText, bool useDefaultPassword, string password)
+    {
+      string result;
+      if (global::nnlqfn.nnlqfm(plainText))
+      {
+        result = string.Empty;
+      }
+      else
+      {
+        string text = this.GetEffectivePassword(useDefaultPassword, password);
+        this.ValidatePassword(text);
+        byte[] array = this.GetCipherBytes(plainText);
+        Rfc2898DeriveBytes rfc2898DeriveBytes = new Rfc2898DeriveBytes(text, this.GetSalt(array));
+        MemoryStream memoryStream = new MemoryStream();
+        try
+        {
+          CryptoStream cryptoStream = new CryptoStream(memoryStream, this.CreateRijndael(rfc2898DeriveBytes).CreateDecryptor(), CryptoStreamMode.Write);
+          try
+          {
+            cryptoStream.Write(array, 8, array.Length - 8);
+            cryptoStream.FlushFinalBlock();
+            result = global::nnlqfr.nnlqfm().GetString(memoryStream.ToArray());
+          }
+          finally
+          {
+            if (cryptoStream != null)
+            {
+              ((IDisposable)cryptoStream).Dispose();
+            }
+          }
+        }
+        finally
+        {
+          if (memoryStream != null)
+          {
+            ((IDisposable)memoryStream).Dispose();
+          }
+        }
+      }
+      return result;
+    }
+
+    public override byte[] Decrypt(byte[] cipherBytes, bool useDefaultPassword, string password)
+    {
+      byte[] result;
+      if (cipherBytes == null || cipherBytes.Length == 0)
+      {
+        result = cipherBytes;
+      }
+      else
+      {
+        string text = this.GetEffectivePassword(useDefaultPassword, password);
+        this.ValidatePassword(text);
+        Rfc2898DeriveBytes rfc2898DeriveBytes = new Rfc2898DeriveBytes(text, this.GetSalt(cipherBytes));
+        MemoryStream memoryStream = new MemoryStream();
+        try
+        {
+          CryptoStream cryptoStream = new CryptoStream(memoryStream, this.CreateRijndael(rfc2898DeriveBytes).CreateDecryptor(), CryptoStreamMode.Write);
+          try
+          {
+            cryptoStream.Write(cipherBytes, 8, cipherBytes.Length - 8);
+            cryptoStream.FlushFinalBlock();
+            result = memoryStream.ToArray();
+          }
+          finally
+          {
+            if (cryptoStream != null)
+            {
+              ((IDisposable)cryptoStream).Dispose();
+            }
+          }
+        }
+        finally
+        {
+          if (memoryStream != null)
+          {
+            ((IDisposable)memoryStream).Dispose();
+          }
+        }
+      }
+      return result;
+    }
+
+    public override string GetPasswordHash(string password, string salt = "")
+    {
+      if (password == null)
+      {
+        password = string.Empty;
+      }
+      byte[] inputBytes = global::nnlqfr.nnlqfm().GetBytes(password);
+      return BitConverter.ToString(global::nnlqgi.nnlqfm().ComputeHash(inputBytes)).Replace(global::alowg.awfbw(5210), "");
+    }
+
+    public override bool VerifyPassword(DallaRex document, string inputPassword)
+    {
+      string legacyHash = this.GetLegacyPasswordHash(inputPassword);
+      string text = this.GetPasswordHash(inputPassword, "");
+      string text2 = global::nnlqgo.nnlqfm(this, document);
+      bool result = false;
+      if (global::nnlqgp.nnlqfm(document) == text || global::nnlqgp.nnlqfm(document) == legacyHash)
+      {
+        result = global::nnlqgr.nnlqfm(this, text2, inputPassword);
+      }
+      if (result && global::nnlqgp.nnlqfm(document) != text)
+      {
+        global::nnlqgt.nnlqfm(document, text);
+      }
+      return result;
+    }
+
+    private byte[] GetSalt(byte[] cipherBytes)
+    {
+      byte[] array = new byte[8];
+      for (int i = 0; i < array.Length; i++)
+      {
+        array[i] = cipherBytes[i];
+      }
+      return array;
+    }
+
+    private byte[] GetCipherBytes(string cipherText)
+    {
+      byte[] array = Convert.FromBase64String(cipherText);
+      if (array.Length < 8)
+      {
+        throw global::nnlqgv.nnlqfm(global::alowg.awfbw(5220));
+      }
+      return array;
+    }
+
+    private void ValidatePassword(string password)
+    {
+      if (global::nnlqfn.nnlqfm(password))
+      {
+        throw global::nnlqgv.nnlqfm(global::alowg.awfbw(5232));
+      }
+    }
+
+    private Rijndael CreateRijndael(DeriveBytes deriveBytes)
+    {
+      Rijndael rijndael = Rijndael.Create();
+      rijndael.Key = deriveBytes.GetBytes(rijndael.KeySize / 8);
+      rijndael.IV = deriveBytes.GetBytes(rijndael.BlockSize / 8);
+      return rijndael;
+    }
+
+    [Obsolete("Deprecated, only used for downlevel compatibility")]
+    private string GetLegacyPasswordHash(string password)
+    {
+      if (password == null)
+      {
+        password = string.Empty;
+      }
+      byte[] inputBytes = global::nnlqhc.nnlqfm().GetBytes(password);
+      return BitConverter.ToString(global::nnlqhd.nnlqfm().ComputeHash(inputBytes)).Replace(global::alowg.awfbw(5122), "");
+    }
+
+    private readonly string defaultPassword = global::alowg.awfbw(5132);
+  }
+}
+
+internal sealed class alowg
+{
+  public static string awfbw(int offset)
+  {
+    return alowg.StringTable.Instance.GetString(offset);
+  }
+
+  public static string awfbx(int key)
+  {
+    char[] array = "\")2,,".ToCharArray();
+    int num = array.Length;
+    while ((num = num - 1) >= 0)
+    {
+      array[num] = (char)(array[num] ^ 101 ^ key);
+    }
+    return new string(array);
+  }
+
+  private sealed class StringTable
+  {
+    static StringTable()
+    {
+      alowg.StringTable.nameDecoder = new alowg.NameDecoder(alowg.awfbx);
+      alowg.StringTable.Instance = new alowg.StringTable();
+    }
+
+    private StringTable()
+    {
+      MemoryStream manifestResourceStream = alowr.awfez(IntrospectionExtensions.GetTypeInfo(typeof(alowg.StringTable)).Assembly.GetManifestResourceStream(alowg.StringTable.nameDecoder(0)));
+      this.strings = new Dictionary<int, string>();
+      long length = manifestResourceStream.Length;
+      BinaryReader binaryReader = new BinaryReader(manifestResourceStream);
+      while (manifestResourceStream.Position < length)
+      {
+        this.strings.Add(((int)manifestResourceStream.Position + 17) ^ 5188, binaryReader.ReadString());
+      }
+    }
+
+    public string GetString(int offset)
+    {
+      return this.strings[offset];
+    }
+
+    private static readonly alowg.NameDecoder nameDecoder;
+
+    public static readonly alowg.StringTable Instance;
+
+    private Dictionary<int, string> strings;
+  }
+
+  private delegate string NameDecoder(int key);
+}
+
+internal class alowh
+{
+  private static ModuleHandle moduleHandle;
+
+  static alowh()
+  {
+    alowh.moduleHandle = typeof(alowh).Assembly.ManifestModule.ModuleHandle;
+  }
+
+  public static void awfbz(int typeToken, int methodToken, int fieldToken)
+  {
+    typeToken ^= 190375064;
+    methodToken ^= 1737098199;
+    fieldToken ^= 1580788798;
+    RuntimeTypeHandle runtimeTypeHandle = alowh.moduleHandle.ResolveTypeHandle(typeToken);
+    RuntimeMethodHandle runtimeMethodHandle = alowh.moduleHandle.ResolveMethodHandle(methodToken);
+    FieldInfo fieldFromHandle = FieldInfo.GetFieldFromHandle(alowh.moduleHandle.ResolveFieldHandle(fieldToken));
+    Type type = Type.GetTypeFromHandle(runtimeTypeHandle);
+    MethodInfo methodInfo = (MethodInfo)MethodBase.GetMethodFromHandle(runtimeMethodHandle);
+    alowh.BindMethod(fieldFromHandle, type, methodInfo);
+  }
+
+  public static void awfcb(int typeToken, int methodToken, int fieldToken)
+  {
+    typeToken ^= 190375064;
+    methodToken ^= 1979299079;
+    fieldToken ^= 1580788798;
+    RuntimeTypeHandle runtimeTypeHandle = alowh.moduleHandle.ResolveTypeHandle(typeToken);
+    RuntimeMethodHandle runtimeMethodHandle = alowh.moduleHandle.ResolveMethodHandle(methodToken);
+    FieldInfo fieldFromHandle = FieldInfo.GetFieldFromHandle(alowh.moduleHandle.ResolveFieldHandle(fieldToken));
+    Type type = Type.GetTypeFromHandle(runtimeTypeHandle);
+    ConstructorInfo constructorInfo = (ConstructorInfo)MethodBase.GetMethodFromHandle(runtimeMethodHandle);
+    alowh.BindConstructor(fieldFromHandle, type, constructorInfo);
+  }
+
+  private static void BindMethod(FieldInfo field, Type delegateType, MethodInfo method)
+  {
+    if (method.IsStatic)
+    {
+      field.SetValue(null, Delegate.CreateDelegate(field.FieldType, method));
+      return;
+    }
+    ParameterInfo[] parameters = method.GetParameters();
+    int count = parameters.Length + 1;
+    Type[] parameterTypes = new Type[count];
+    parameterTypes[0] = (method.DeclaringType.IsValueType ? method.DeclaringType.MakeByRefType() : typeof(object));
+    for (int i = 1; i < count; i++)
+    {
+      parameterTypes[i] = parameters[i - 1].ParameterType;
+    }
+    DynamicMethod dynamicMethod = new DynamicMethod(string.Empty, method.ReturnType, parameterTypes, delegateType, true);
+    ILGenerator ilgenerator = dynamicMethod.GetILGenerator();
+    ilgenerator.Emit(OpCodes.Ldarg_0);
+    alowh.EmitLoadArguments(ilgenerator, 1, count);
+    ilgenerator.Emit(field.IsAssembly ? OpCodes.Callvirt : OpCodes.Call, method);
+    ilgenerator.Emit(OpCodes.Ret);
+    Delegate value = dynamicMethod.CreateDelegate(delegateType);
+    field.SetValue(null, value);
+  }
+
+  private static void BindConstructor(FieldInfo field, Type delegateType, ConstructorInfo constructor)
+  {
+    ParameterInfo[] parameters = constructor.GetParameters();
+    int count = parameters.Length;
+    Type[] parameterTypes = new Type[count];
+    for (int i = 0; i < count; i++)
+    {
+      parameterTypes[i] = parameters[i].ParameterType;
+    }
+    DynamicMethod dynamicMethod = new DynamicMethod(string.Empty, constructor.DeclaringType, parameterTypes, delegateType, true);
+    ILGenerator ilgenerator = dynamicMethod.GetILGenerator();
+    alowh.EmitLoadArguments(ilgenerator, 0, count);
+    ilgenerator.Emit(OpCodes.Newobj, constructor);
+    ilgenerator.Emit(OpCodes.Ret);
+    Delegate value = dynamicMethod.CreateDelegate(delegateType);
+    field.SetValue(null, value);
+  }
+
+  private static void EmitLoadArguments(ILGenerator generator, int first, int end)
+  {
+    for (int i = first; i < end; i++)
+    {
+      switch (i)
+      {
+      case 0:
+        generator.Emit(OpCodes.Ldarg_0);
+        break;
+      case 1:
+        generator.Emit(OpCodes.Ldarg_1);
+        break;
+      case 2:
+        generator.Emit(OpCodes.Ldarg_2);
+        break;
+      case 3:
+        generator.Emit(OpCodes.Ldarg_3);
+        break;
+      default:
+        generator.Emit(OpCodes.Ldarg_S, i);
+        break;
+      }
+    }
+  }
+}

@@ -1,0 +1,26 @@
+using System;
+using System.Text.RegularExpressions;
+
+namespace DraroTec.ManagementEndpoint.Module.Helper
+{
+    public static class StringExtensionMethods
+    {
+        public static string SplitCamelCase(this string str)
+        {
+            return Regex.Replace(
+                    str,
+                    @"(\P{Ll})\P{Ll}\p{Ll}",
+                    "$1 $2", RegexOptions.Compiled).Trim();
+        }
+
+        public static string GetUserFromString(this string x)
+        {
+            if (x.Contains("\\"))
+                return x.Split('\\')[1];
+            else if (x.Contains("@"))
+                return x.Split('@')[0];
+
+            return x;
+        }
+    }
+}
