@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using ValviRex.Core.Utilities;
 
 internal sealed class Deflater
 {
@@ -295,7 +297,7 @@ internal sealed class Deflater
 			// entries: length code, length extra, distance code, distance extra. Only the match
 			// pairs have entries in ExtraBitCounts, two per match, so the two indexes advance at
 			// different rates.
-			while (index < tokens.Symbols.iftow)
+			while (index < tokens.Symbols.Count)
 			{
 				ushort symbol = (ushort)tokens.Symbols[index];
 				// Values above 256 are length codes, so 256 itself (end-of-block) is counted as a
@@ -323,13 +325,13 @@ internal sealed class Deflater
 			{
 				writer.WriteBits(StoredBlockType, HeaderBits);
 				writer.AlignToByte();
-				writer.WriteBits(0, 16);
+				writer.WriteBits(StoredLengthMask, 16);
 			}
 			else
 			{
 				writer.WriteBits(FixedBlockType, HeaderBits);
-				xkatt endOfBlock = xkatr.pjewa[256];
-				writer.WriteReversedBits(endOfBlock.pjevx, endOfBlock.pjewi);
+				HuffmanCode endOfBlock = HuffmanTables.FixedLiteralCodes[256];
+				writer.WriteReversedBits(endOfBlock.Code, endOfBlock.Length);
 			}
 			if (isFinal)
 			{
@@ -355,8 +357,8 @@ internal sealed class Deflater
 			TokenBuffer tokens = lz77.Encode(data, offset, count);
 			tokens.AddEndOfBlock();
 			CountFrequencies(tokens, out literalCounts, out distanceCounts, out extraBits);
-			int[] literalLengths = xkatr.dsiee(literalCounts);
-			int[] distanceLengths = xkatr.dsiee(distanceCounts);
+			int[] literalLengths = HuffmanTables.GetCodeLengths(literalCounts);
+			int[] distanceLengths = HuffmanTables.GetCodeLengths(distanceCounts);
 			// Stored cost is 4 length bytes plus the raw data, plus the bits lost when padding to
 			// a byte after the 3 header bits. For example, count 100 gives 832 bits. If 5 bits are
 			// free the header fits and 2 bits of padding remain (834). If only 1 bit is free the
@@ -370,8 +372,8 @@ internal sealed class Deflater
 			{
 				storedSize += 5 + writer.BitsToBoundary;
 			}
-			int dynamicSize = xkatr.dsidt(literalLengths, literalCounts) + xkatr.dsidt(distanceLengths, distanceCounts) + extraBits;
-			int fixedSize = xkatr.dsidu(literalLengths, distanceLengths) + extraBits;
+			int dynamicSize = HuffmanTables.CountBits(literalLengths, literalCounts) + HuffmanTables.CountBits(distanceLengths, distanceCounts) + extraBits;
+			int fixedSize = HuffmanTables.CountFixedBits(literalCounts, distanceCounts) + extraBits;
 			// The tree header is only costed when the dynamic body alone beats both alternatives,
 			// because computing it means a second round of length encoding.
 			bool skipDynamic = fixedSize <= dynamicSize || storedSize <= dynamicSize;
@@ -395,20 +397,20 @@ internal sealed class Deflater
 			}
 			else
 			{
-				xkatt[] literalCodes;
-				xkatt[] distanceCodes;
+				HuffmanCode[] literalCodes;
+				HuffmanCode[] distanceCodes;
 				if (skipDynamic)
 				{
 					writer.WriteBits(FixedBlockType, HeaderBits);
-					literalCodes = xkatr.pjewa;
-					distanceCodes = xkatr.pjewb;
+					literalCodes = HuffmanTables.FixedLiteralCodes;
+					distanceCodes = HuffmanTables.FixedDistanceCodes;
 				}
 				else
 				{
 					writer.WriteBits(DynamicBlockType, HeaderBits);
 					WriteDynamicTree(literalLengths, distanceLengths);
-					literalCodes = xkatr.dsidv(literalLengths);
-					distanceCodes = xkatr.dsidv(distanceLengths);
+					literalCodes = HuffmanTables.CreateCodes(literalLengths);
+					distanceCodes = HuffmanTables.CreateCodes(distanceLengths);
 				}
 				WriteTokens(tokens, literalCodes, distanceCodes);
 			}
@@ -423,22 +425,22 @@ internal sealed class Deflater
 			lz77 = new Lz77Encoder();
 		}
 
-		private void WriteTokens(TokenBuffer tokens, xkatt[] literalCodes, xkatt[] distanceCodes)
+		private void WriteTokens(TokenBuffer tokens, HuffmanCode[] literalCodes, HuffmanCode[] distanceCodes)
 		{
 			int index = 0;
 			int extraIndex = 0;
-			while (index < tokens.Symbols.iftow)
+			while (index < tokens.Symbols.Count)
 			{
 				int symbol = (ushort)tokens.Symbols[index];
 				if (symbol <= 256)
 				{
-					xkatt literalCode = literalCodes[symbol];
-					writer.WriteReversedBits(literalCode.pjevx, literalCode.pjewi);
+					HuffmanCode literalCode = literalCodes[symbol];
+					writer.WriteReversedBits(literalCode.Code, literalCode.Length);
 					index++;
 					continue;
 				}
-				xkatt lengthCode = literalCodes[symbol];
-				writer.WriteReversedBits(lengthCode.pjevx, lengthCode.pjewi);
+				HuffmanCode lengthCode = literalCodes[symbol];
+				writer.WriteReversedBits(lengthCode.Code, lengthCode.Length);
 				// A zero extra-bit count writes nothing, but the extra value's slot in Symbols is
 				// still skipped by the index += 2 below.
 				if (tokens.ExtraBitCounts[extraIndex] > 0)
@@ -447,8 +449,8 @@ internal sealed class Deflater
 				}
 				index += 2;
 				extraIndex++;
-				xkatt distanceCode = distanceCodes[(ushort)tokens.Symbols[index]];
-				writer.WriteReversedBits(distanceCode.pjevx, distanceCode.pjewi);
+				HuffmanCode distanceCode = distanceCodes[(ushort)tokens.Symbols[index]];
+				writer.WriteReversedBits(distanceCode.Code, distanceCode.Length);
 				if (tokens.ExtraBitCounts[extraIndex] > 0)
 				{
 					writer.WriteBits((ushort)tokens.Symbols[index + 1], tokens.ExtraBitCounts[extraIndex]);
@@ -482,7 +484,7 @@ internal sealed class Deflater
 			int[] lengths = new int[literalCount + distanceCount];
 			Array.Copy(literalLengths, 0, lengths, 0, literalCount);
 			Array.Copy(distanceLengths, 0, lengths, literalCount, distanceCount);
-			int[] encoded = xkatr.dsieg(lengths, 0, lengths.Length);
+			int[] encoded = HuffmanTables.EncodeCodeLengths(lengths, 0, lengths.Length);
 			// Entries of 16 or more are followed by their repeat argument in the same array. That
 			// argument must be skipped so it is not counted as a symbol.
 			for (int i = 0; i < encoded.Length; i++)
@@ -493,10 +495,10 @@ internal sealed class Deflater
 					i++;
 				}
 			}
-			int[] codeLengthLengths = xkatr.dsied(codeLengthCounts, 7);
-			int[] order = xkatr.pjewd;
+			int[] codeLengthLengths = HuffmanTables.GetCodeLengths(codeLengthCounts, 7);
+			int[] order = HuffmanTables.CodeLengthOrder;
 			int codeLengthCount = 19;
-			// Code-length lengths are sent in the order of xkatr.pjewd and trimmed from the end,
+			// Code-length lengths are sent in the order of HuffmanTables.CodeLengthOrder and trimmed from the end,
 			// but never below 4, matching the 4-bit header that stores the count minus 4.
 			while (codeLengthCount > 4 && codeLengthLengths[order[codeLengthCount - 1]] == 0)
 			{
@@ -505,7 +507,7 @@ internal sealed class Deflater
 			int literalHeader = literalCount - 257;
 			int distanceHeader = distanceCount - 1;
 			int codeLengthHeader = codeLengthCount - 4;
-			xkatt[] codeLengthCodes = xkatr.dsidv(codeLengthLengths);
+			HuffmanCode[] codeLengthCodes = HuffmanTables.CreateCodes(codeLengthLengths);
 			writer.WriteBits(literalHeader, 5);
 			writer.WriteBits(distanceHeader, 5);
 			writer.WriteBits(codeLengthHeader, 4);
@@ -516,12 +518,12 @@ internal sealed class Deflater
 			for (int i = 0; i < encoded.Length; i++)
 			{
 				int symbol = encoded[i];
-				xkatt code = codeLengthCodes[symbol];
-				writer.WriteReversedBits(code.pjevx, code.pjewi);
+				HuffmanCode code = codeLengthCodes[symbol];
+				writer.WriteReversedBits(code.Code, code.Length);
 				if (symbol >= 16)
 				{
 					i++;
-					writer.WriteBits(encoded[i], xkatr.dsief(symbol));
+					writer.WriteBits(encoded[i], HuffmanTables.GetRepeatExtraBits(symbol));
 				}
 			}
 		}
@@ -535,13 +537,13 @@ internal sealed class Deflater
 			{
 				literalCount--;
 			}
-			int[] literalEncoded = xkatr.dsieg(literalLengths, 0, literalCount);
+			int[] literalEncoded = HuffmanTables.EncodeCodeLengths(literalLengths, 0, literalCount);
 			for (int i = 0; i < literalEncoded.Length; i++)
 			{
 				codeLengthCounts[literalEncoded[i]]++;
 				if (literalEncoded[i] >= 16)
 				{
-					extraBits += xkatr.dsief(literalEncoded[i]);
+					extraBits += HuffmanTables.GetRepeatExtraBits(literalEncoded[i]);
 					i++;
 				}
 			}
@@ -550,19 +552,19 @@ internal sealed class Deflater
 			{
 				distanceCount--;
 			}
-			int[] distanceEncoded = xkatr.dsieg(distanceLengths, 0, distanceCount);
+			int[] distanceEncoded = HuffmanTables.EncodeCodeLengths(distanceLengths, 0, distanceCount);
 			for (int i = 0; i < distanceEncoded.Length; i++)
 			{
 				codeLengthCounts[distanceEncoded[i]]++;
 				if (distanceEncoded[i] >= 16)
 				{
-					extraBits += xkatr.dsief(distanceEncoded[i]);
+					extraBits += HuffmanTables.GetRepeatExtraBits(distanceEncoded[i]);
 					i++;
 				}
 			}
-			int[] codeLengthLengths = xkatr.dsiee(codeLengthCounts);
-			int codesSize = xkatr.dsidt(codeLengthCounts, codeLengthLengths);
-			int[] order = xkatr.pjewd;
+			int[] codeLengthLengths = HuffmanTables.GetCodeLengths(codeLengthCounts);
+			int codesSize = HuffmanTables.CountBits(codeLengthCounts, codeLengthLengths);
+			int[] order = HuffmanTables.CodeLengthOrder;
 			int codeLengthCount = 19;
 			while (codeLengthCount > 4 && codeLengthLengths[order[codeLengthCount - 1]] == 0)
 			{
@@ -1047,32 +1049,32 @@ internal sealed class Deflater
 	{
 		internal int ByteCount;
 
-		internal xkats Symbols = new xkats();
+		internal List<ushort> Symbols = new List<ushort>();
 
-		internal xkats ExtraBitCounts = new xkats();
+		internal List<ushort> ExtraBitCounts = new List<ushort>();
 
 		public void AddLiteral(byte value)
 		{
-			Symbols.dsiek(value);
+			Symbols.Add(value);
 			ByteCount++;
 		}
 
 		public void AddMatch(int distance, int length)
 		{
-			xkatr.dsieb(length, out int lengthCode, out int lengthExtra, out int lengthBits);
-			xkatr.dsiec(distance, out int distanceCode, out int distanceExtra, out int distanceBits);
-			Symbols.dsiek((ushort)lengthCode);
-			Symbols.dsiek((ushort)lengthExtra);
-			ExtraBitCounts.dsiek((byte)lengthBits);
-			Symbols.dsiek((ushort)distanceCode);
-			Symbols.dsiek((ushort)distanceExtra);
-			ExtraBitCounts.dsiek((byte)distanceBits);
+			HuffmanTables.GetLengthCode(length, out int lengthCode, out int lengthExtra, out int lengthBits);
+			HuffmanTables.GetDistanceCode(distance, out int distanceCode, out int distanceExtra, out int distanceBits);
+			Symbols.Add((ushort)lengthCode);
+			Symbols.Add((ushort)lengthExtra);
+			ExtraBitCounts.Add((byte)lengthBits);
+			Symbols.Add((ushort)distanceCode);
+			Symbols.Add((ushort)distanceExtra);
+			ExtraBitCounts.Add((byte)distanceBits);
 			ByteCount += length;
 		}
 
 		internal void AddEndOfBlock()
 		{
-			Symbols.dsiek(256);
+			Symbols.Add(256);
 		}
 	}
 
