@@ -69,8 +69,49 @@ namespace Tests
 		}
 	}
 
+	[CollectionDefinition("Block constants", DisableParallelization = true)]
+	public class BlockConstantsCollection
+	{
+	}
+
+	[Collection("Block constants")]
 	public class DeflaterTests
 	{
+		/// <summary>
+		///     A few bytes, random bytes and text, each flushed: a fixed, a stored and a dynamic block.
+		/// </summary>
+		internal static readonly byte[][] MixedParts = { Encoding.ASCII.GetBytes("hello"), RandomBytes(3000), Text(3000) };
+
+		internal static void WriteMixed(Stream stream)
+		{
+			foreach (byte[] part in MixedParts)
+			{
+				stream.Write(part, 0, part.Length);
+				stream.Flush();
+			}
+		}
+
+		/// <summary>
+		///     Compresses with Deflater set to another coder's block constants, then sets them back.
+		/// </summary>
+		internal static byte[] CompressWith(int headerBits, int stored, int fixedType, int dynamic, int mask, Action<Stream> write)
+		{
+			Deflater.BlockEncoder.HeaderBits = headerBits;
+			Deflater.BlockEncoder.StoredBlockType = stored;
+			Deflater.BlockEncoder.FixedBlockType = fixedType;
+			Deflater.BlockEncoder.DynamicBlockType = dynamic;
+			Deflater.BlockEncoder.StoredLengthMask = mask;
+			try
+			{
+				return Compress(write);
+			}
+			finally
+			{
+				Deflater.BlockEncoder.HeaderBits = Deflater.BlockEncoder.StoredBlockType = Deflater.BlockEncoder.FixedBlockType =
+					Deflater.BlockEncoder.DynamicBlockType = Deflater.BlockEncoder.StoredLengthMask = -1;
+			}
+		}
+
 		internal static byte[] Compress(Action<Stream> write)
 		{
 			MemoryStream output = new MemoryStream();

@@ -1,4 +1,5 @@
 using System;
+using ValviRex.Core.Utilities;
 
 namespace ICSharpCode.SharpZipLib.Zip.Compression
 {
@@ -77,7 +78,7 @@ namespace ICSharpCode.SharpZipLib.Zip.Compression
 
             private BitReader bitReader;
 
-            private xbjql trees;
+            private HuffmanTrees trees;
 
             private bool isFinalBlock;
 
@@ -209,15 +210,15 @@ namespace ICSharpCode.SharpZipLib.Zip.Compression
                 else if (blockType == FixedBlock)
                 {
                     storedRemaining = 0;
-                    trees = xbjqh.yhtkm;
+                    trees = HuffmanTables.FixedTrees;
                     blockEnded = false;
                 }
                 else if (blockType == DynamicBlock)
                 {
-                    xbjqj[] literalCodes, distanceCodes;
+                    HuffmanCode[] literalCodes, distanceCodes;
                     ReadDynamicCodes(bitReader, out literalCodes, out distanceCodes);
                     storedRemaining = 0;
-                    trees = xbjqh.klrjr(literalCodes, distanceCodes);
+                    trees = HuffmanTables.CreateTrees(literalCodes, distanceCodes);
                     blockEnded = false;
                 }
                 else
@@ -260,7 +261,7 @@ namespace ICSharpCode.SharpZipLib.Zip.Compression
                     {
                         do
                         {
-                            int symbol = DecodeSymbol(bitReader, trees.yhtkh);
+                            int symbol = DecodeSymbol(bitReader, trees.LiteralTree);
                             // On the end symbol blockEnded stays set, the loop stops, and the next
                             // call returns 0, so Read moves on to the next header.
                             blockEnded = symbol == EndOfBlock;
@@ -282,7 +283,7 @@ namespace ICSharpCode.SharpZipLib.Zip.Compression
                             if (symbol <= MaxLengthSymbol)
                             {
                                 int length = DecodeLength(bitReader, symbol);
-                                int distance = DecodeDistance(bitReader, trees.yhtks);
+                                int distance = DecodeDistance(bitReader, trees.DistanceTree);
                                 // A distance must point inside the window and into bytes already
                                 // written; otherwise GetBytes would read unwritten or wrapped
                                 // data.
@@ -332,39 +333,39 @@ namespace ICSharpCode.SharpZipLib.Zip.Compression
 
             #region Symbols .. Lengths .. Distances .. Trees
 
-            private static int DecodeSymbol(BitReader reader, xbjqk node)
+            private static int DecodeSymbol(BitReader reader, HuffmanNode node)
             {
                 // Each bit picks a branch until a leaf is reached; a null branch means the bits
                 // match no code in the tree.
-                while (node != null && !node.yhtkh)
-                    node = reader.ReadBits(1) > 0 ? node.yhtki : node.yhtkt;
+                while (node != null && !node.IsLeaf)
+                    node = reader.ReadBits(1) > 0 ? node.One : node.Zero;
 
                 if (node == null)
                     throw new io.InvalidDataException("Invalid code in compressed data.");
 
-                return node.yhtks;
+                return node.Value;
             }
 
             private static int DecodeLength(BitReader reader, int symbol)
             {
                 int length, extraBits;
-                xbjqh.klrju(symbol, out length, out extraBits);
+                HuffmanTables.GetLengthBase(symbol, out length, out extraBits);
                 if (extraBits > 0)
                     return length + reader.ReadBits(extraBits);
 
                 return length;
             }
 
-            private static int DecodeDistance(BitReader reader, xbjqk tree)
+            private static int DecodeDistance(BitReader reader, HuffmanNode tree)
             {
                 int symbol = DecodeSymbol(reader, tree);
                 // Symbols outside either table are rejected before they are used as indexes into
                 // the base and extra-bits tables.
-                if (symbol < 0 || symbol >= xbjqh.yhtkq.Length || symbol >= xbjqh.yhtkr.Length)
+                if (symbol < 0 || symbol >= HuffmanTables.DistanceBase.Length || symbol >= HuffmanTables.DistanceExtraBits.Length)
                     throw new io.InvalidDataException("Invalid distance symbol.");
 
-                int distance = xbjqh.yhtkq[symbol];
-                int extraBits = xbjqh.yhtkr[symbol];
+                int distance = HuffmanTables.DistanceBase[symbol];
+                int extraBits = HuffmanTables.DistanceExtraBits[symbol];
                 if (extraBits <= 0)
                     return distance;
 
@@ -372,7 +373,7 @@ namespace ICSharpCode.SharpZipLib.Zip.Compression
                 return distance + extra;
             }
 
-            private void ReadDynamicCodes(BitReader reader, out xbjqj[] literalCodes, out xbjqj[] distanceCodes)
+            private void ReadDynamicCodes(BitReader reader, out HuffmanCode[] literalCodes, out HuffmanCode[] distanceCodes)
             {
                 // Header counts are stored minus their minimum: 5 bits + 257 gives 257..288
                 // literal codes, 5 bits + 1 gives 1..32 distance codes, 4 bits + 4 gives 4..19
@@ -380,33 +381,33 @@ namespace ICSharpCode.SharpZipLib.Zip.Compression
                 int literalCount = reader.ReadBits(5) + 257;
                 int distanceCount = reader.ReadBits(5) + 1;
                 int codeLengthCount = reader.ReadBits(4) + 4;
-                int[] order = xbjqh.yhtkn;
+                int[] order = HuffmanTables.CodeLengthOrder;
                 int[] codeLengthLengths = new int[19];
 
-                // Code-length lengths come in the permuted order from xbjqh.yhtkn; entries not
+                // Code-length lengths come in the permuted order from HuffmanTables.CodeLengthOrder; entries not
                 // sent stay 0.
                 for (int i = 0; i < codeLengthCount; i++)
                     codeLengthLengths[order[i]] = reader.ReadBits(3);
 
-                xbjqk codeLengthTree = xbjqh.klrjs(xbjqh.klrjp(codeLengthLengths));
+                HuffmanNode codeLengthTree = HuffmanTables.BuildTree(HuffmanTables.CreateCodes(codeLengthLengths));
                 // Literal and distance lengths are read as one run so a repeat may cross from one
                 // set into the other; the split happens afterwards.
                 int[] lengths = ReadCodeLengths(reader, codeLengthTree, literalCount + distanceCount);
 
-                literalCodes = new xbjqj[literalCount];
+                literalCodes = new HuffmanCode[literalCount];
                 for (int i = 0; i < literalCount; i++)
-                    literalCodes[i].yhtks = lengths[i];
+                    literalCodes[i].Length = lengths[i];
 
-                xbjqh.klrjq(literalCodes);
+                HuffmanTables.AssignCodes(literalCodes);
 
-                distanceCodes = new xbjqj[distanceCount];
+                distanceCodes = new HuffmanCode[distanceCount];
                 for (int i = 0; i < distanceCount; i++)
-                    distanceCodes[i].yhtks = lengths[i + literalCount];
+                    distanceCodes[i].Length = lengths[i + literalCount];
 
-                xbjqh.klrjq(distanceCodes);
+                HuffmanTables.AssignCodes(distanceCodes);
             }
 
-            private static int[] ReadCodeLengths(BitReader reader, xbjqk tree, int count)
+            private static int[] ReadCodeLengths(BitReader reader, HuffmanNode tree, int count)
             {
                 int[] lengths = new int[count];
 
