@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using Microsoft.Extensions.Logging;
 using ValviRex.Core.Collections;
+using ValviRex.Extensions.Logging;
 
 namespace Example
 {
@@ -9,6 +11,7 @@ namespace Example
 		private static void Main()
 		{
 			Core();
+			Logging();
 		}
 
 		private sealed class Node : TreeNode
@@ -45,6 +48,53 @@ namespace Example
 				tree.Traverse(node => names.Add(node.Name), algorithm);
 				Console.WriteLine($"Traverse {algorithm}: {string.Join(" ", names)}");
 			}
+		}
+
+		/// <summary>
+		///     A logger provider that reads the label and details of the scopes each entry is written in.
+		/// </summary>
+		private sealed class ScopeReader : ILoggerProvider, ISupportExternalScope, ILogger
+		{
+			private IExternalScopeProvider _scopes;
+
+			public string Read { get; private set; }
+
+			public void SetScopeProvider(IExternalScopeProvider scopeProvider) => _scopes = scopeProvider;
+
+			public ILogger CreateLogger(string categoryName) => this;
+
+			public IDisposable BeginScope<TState>(TState state) where TState : notnull => null;
+
+			public bool IsEnabled(LogLevel logLevel) => true;
+
+			public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception exception, Func<TState, Exception, string> formatter)
+			{
+				_scopes.GetScopeProperties<object>(null, out string details, out string label);
+				Read = $"GetScopeProperties: label '{label}', details '{details}'";
+			}
+
+			public void Dispose()
+			{
+			}
+		}
+
+		private static void Logging()
+		{
+			Console.WriteLine("== 002_Logging");
+			ScopeReader reader = new ScopeReader();
+			using (ILoggerFactory factory = LoggerFactory.Create(builder => builder
+				.AddJsonConsole(options => options.IncludeScopes = true)
+				.AddProvider(reader)))
+			{
+				ILogger logger = factory.CreateLogger("Example");
+				logger.Scope("import")
+					.WithDetails("file a.txt")
+					.WithProperty(("Rows", 3))
+					.WithTimeInformation(milliseconds => milliseconds >= 0)
+					.LogInformation("Imported {Rows} rows", 3);
+			}
+
+			Console.WriteLine(reader.Read);
 		}
 	}
 }

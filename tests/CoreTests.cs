@@ -123,7 +123,7 @@ namespace Tests
 			return output.ToArray();
 		}
 
-		private static byte[] Decompress(byte[] data)
+		internal static byte[] Decompress(byte[] data)
 		{
 			MemoryStream output = new MemoryStream();
 			DeflateDecoder.Decompress(new MemoryStream(data), output);

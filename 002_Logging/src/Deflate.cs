@@ -1,3 +1,5 @@
+using ValviRex.Core.Utilities;
+
 /// <summary>
 /// Write-only compressing stream plus the block encoder, match finder and bit writer behind it.
 /// Instances are not shared between threads by any code here.
@@ -249,7 +251,7 @@ internal sealed class Deflate
             extraBits = 0;
             int index = 0;
             int extraIndex = 0;
-            while (index < tokens.Symbols.poduu) {
+            while (index < tokens.Symbols.Count) {
                 ushort symbol = (ushort)tokens.Symbols[index];
                 if (symbol <= 256) {
                     literalFrequencies[symbol]++;
@@ -275,11 +277,11 @@ internal sealed class Deflate
             if (sync) {
                 bitWriter.WriteBits(StoredBlockType, BlockTypeBits);
                 bitWriter.AlignToByte();
-                bitWriter.WriteBits(0, 16);
+                bitWriter.WriteBits(StoredLengthMask, 16);
             } else {
                 bitWriter.WriteBits(FixedBlockType, BlockTypeBits);
-                rhgtb endCode = rhgsz.edfwv[256];
-                bitWriter.WriteCode(endCode.edfws, endCode.edfxd);
+                HuffmanCode endCode = HuffmanTables.FixedLiteralCodes[256];
+                bitWriter.WriteCode(endCode.Code, endCode.Length);
             }
             // Padding after the final block puts the stream's last bits into a whole byte.
             if (isFinal) {
@@ -301,13 +303,13 @@ internal sealed class Deflate
         public void WriteBlock(byte[] buffer, int offset, int count, bool isFinal) {
             int[] literalFrequencies, distanceFrequencies;
             int extraBits;
-            rhgtb[] literalCodes, distanceCodes;
+            HuffmanCode[] literalCodes, distanceCodes;
             Deflate.TokenList tokens = matcher.Tokenize(buffer, offset, count);
             // The end-of-block symbol must be counted so the dynamic table gives it a code.
             tokens.AddEndOfBlock();
             CountFrequencies(tokens, out literalFrequencies, out distanceFrequencies, out extraBits);
-            int[] literalLengths = rhgsz.bname(literalFrequencies);
-            int[] distanceLengths = rhgsz.bname(distanceFrequencies);
+            int[] literalLengths = HuffmanTables.GetCodeLengths(literalFrequencies);
+            int[] distanceLengths = HuffmanTables.GetCodeLengths(distanceFrequencies);
             // Stored cost is the data plus 4 bytes of length fields, plus the padding to the byte
             // boundary after the 3 header bits. If at least 3 bits are left in the current byte,
             // the header fits and the rest is padding. For example, count 100 with 5 bits left
@@ -319,8 +321,8 @@ internal sealed class Deflate
             } else {
                 storedBits += 5 + bitWriter.BitsToByteBoundary;
             }
-            int dynamicBits = rhgsz.bnalt(literalLengths, literalFrequencies) + rhgsz.bnalt(distanceLengths, distanceFrequencies) + extraBits;
-            int fixedBits = rhgsz.bnalu(literalLengths, distanceLengths) + extraBits;
+            int dynamicBits = HuffmanTables.CountBits(literalLengths, literalFrequencies) + HuffmanTables.CountBits(distanceLengths, distanceFrequencies) + extraBits;
+            int fixedBits = HuffmanTables.CountFixedBits(literalFrequencies, distanceFrequencies) + extraBits;
             // Dynamic is only used if its body alone beats both fixed and stored. Only then is the
             // header cost computed, and dynamic must still win with the header added.
             bool notDynamic = fixedBits <= dynamicBits || !(storedBits > dynamicBits);
@@ -342,13 +344,13 @@ internal sealed class Deflate
             } else {
                 if (notDynamic) {
                     bitWriter.WriteBits(FixedBlockType, BlockTypeBits);
-                    literalCodes = rhgsz.edfwv;
-                    distanceCodes = rhgsz.edfww;
+                    literalCodes = HuffmanTables.FixedLiteralCodes;
+                    distanceCodes = HuffmanTables.FixedDistanceCodes;
                 } else {
                     bitWriter.WriteBits(DynamicBlockType, BlockTypeBits);
                     WriteDynamicHeader(literalLengths, distanceLengths);
-                    literalCodes = rhgsz.bnalv(literalLengths);
-                    distanceCodes = rhgsz.bnalv(distanceLengths);
+                    literalCodes = HuffmanTables.CreateCodes(literalLengths);
+                    distanceCodes = HuffmanTables.CreateCodes(distanceLengths);
                 }
                 WriteTokens(tokens, literalCodes, distanceCodes);
             }
@@ -369,27 +371,27 @@ internal sealed class Deflate
         /// extra value is written with the bit count stored in ExtraBits. If that count is zero,
         /// nothing extra is written.
         /// </summary>
-        private void WriteTokens(Deflate.TokenList tokens, rhgtb[] literalCodes, rhgtb[] distanceCodes) {
+        private void WriteTokens(Deflate.TokenList tokens, HuffmanCode[] literalCodes, HuffmanCode[] distanceCodes) {
             int index = 0;
             int extraIndex = 0;
-            while (index < tokens.Symbols.poduu) {
+            while (index < tokens.Symbols.Count) {
                 int symbol = (ushort)tokens.Symbols[index];
-                rhgtb code;
+                HuffmanCode code;
                 if (symbol <= 256) {
                     code = literalCodes[symbol];
-                    bitWriter.WriteCode(code.edfws, code.edfxd);
+                    bitWriter.WriteCode(code.Code, code.Length);
                     index++;
                     continue;
                 }
                 code = literalCodes[symbol];
-                bitWriter.WriteCode(code.edfws, code.edfxd);
+                bitWriter.WriteCode(code.Code, code.Length);
                 if (tokens.ExtraBits[extraIndex] > 0) {
                     bitWriter.WriteBits((ushort)tokens.Symbols[index + 1], tokens.ExtraBits[extraIndex]);
                 }
                 index += 2;
                 extraIndex++;
                 code = distanceCodes[(ushort)tokens.Symbols[index]];
-                bitWriter.WriteCode(code.edfws, code.edfxd);
+                bitWriter.WriteCode(code.Code, code.Length);
                 if (tokens.ExtraBits[extraIndex] > 0) {
                     bitWriter.WriteBits((ushort)tokens.Symbols[index + 1], tokens.ExtraBits[extraIndex]);
                 }
@@ -418,7 +420,7 @@ internal sealed class Deflate
             int[] allLengths = new int[literalCount + distanceCount];
             System.Array.Copy(literalLengths, 0, allLengths, 0, literalCount);
             System.Array.Copy(distanceLengths, 0, allLengths, literalCount, distanceCount);
-            int[] encoded = rhgsz.bnamg(allLengths, 0, allLengths.Length);
+            int[] encoded = HuffmanTables.EncodeCodeLengths(allLengths, 0, allLengths.Length);
             // Symbols 16 and up are followed by their repeat value in the array. The value is
             // skipped so it is not counted as a symbol.
             for (int i = 0; i < encoded.Length; i++) {
@@ -429,8 +431,8 @@ internal sealed class Deflate
             }
             // Code-length codes are limited to 7 bits because each length is sent in a 3-bit
             // field.
-            int[] codeLengthLengths = rhgsz.bnamd(codeLengthFrequencies, 7);
-            int[] order = rhgsz.edfwy;
+            int[] codeLengthLengths = HuffmanTables.GetCodeLengths(codeLengthFrequencies, 7);
+            int[] order = HuffmanTables.CodeLengthOrder;
             int codeLengthCount = 19;
             // Lengths are sent in the fixed permutation order. Trailing zeros in that order are
             // dropped, but at least 4 entries are kept.
@@ -440,7 +442,7 @@ internal sealed class Deflate
             int literalHeader = literalCount - 257;
             int distanceHeader = distanceCount - 1;
             int codeLengthHeader = codeLengthCount - 4;
-            rhgtb[] codeLengthCodes = rhgsz.bnalv(codeLengthLengths);
+            HuffmanCode[] codeLengthCodes = HuffmanTables.CreateCodes(codeLengthLengths);
             // The three counts are stored minus their minimums (257, 1, 4) in 5, 5 and 4 bits.
             bitWriter.WriteBits(literalHeader, 5);
             bitWriter.WriteBits(distanceHeader, 5);
@@ -450,11 +452,11 @@ internal sealed class Deflate
             }
             for (int i = 0; i < encoded.Length; i++) {
                 int value = encoded[i];
-                rhgtb code = codeLengthCodes[value];
-                bitWriter.WriteCode(code.edfws, code.edfxd);
+                HuffmanCode code = codeLengthCodes[value];
+                bitWriter.WriteCode(code.Code, code.Length);
                 if (value >= 16) {
                     i++;
-                    bitWriter.WriteBits(encoded[i], rhgsz.bnamf(value));
+                    bitWriter.WriteBits(encoded[i], HuffmanTables.GetRepeatExtraBits(value));
                 }
             }
         }
@@ -469,11 +471,11 @@ internal sealed class Deflate
             while (literalCount > 257 && literalLengths[literalCount - 1] == 0) {
                 literalCount--;
             }
-            int[] encodedLiterals = rhgsz.bnamg(literalLengths, 0, literalCount);
+            int[] encodedLiterals = HuffmanTables.EncodeCodeLengths(literalLengths, 0, literalCount);
             for (int i = 0; i < encodedLiterals.Length; i++) {
                 frequencies[encodedLiterals[i]]++;
                 if (encodedLiterals[i] >= 16) {
-                    extraBits += rhgsz.bnamf(encodedLiterals[i]);
+                    extraBits += HuffmanTables.GetRepeatExtraBits(encodedLiterals[i]);
                     i++;
                 }
             }
@@ -481,17 +483,17 @@ internal sealed class Deflate
             while (distanceCount > 1 && distanceLengths[distanceCount - 1] == 0) {
                 distanceCount--;
             }
-            int[] encodedDistances = rhgsz.bnamg(distanceLengths, 0, distanceCount);
+            int[] encodedDistances = HuffmanTables.EncodeCodeLengths(distanceLengths, 0, distanceCount);
             for (int i = 0; i < encodedDistances.Length; i++) {
                 frequencies[encodedDistances[i]]++;
                 if (encodedDistances[i] >= 16) {
-                    extraBits += rhgsz.bnamf(encodedDistances[i]);
+                    extraBits += HuffmanTables.GetRepeatExtraBits(encodedDistances[i]);
                     i++;
                 }
             }
-            int[] codeLengthLengths = rhgsz.bname(frequencies);
-            int codeBits = rhgsz.bnalt(frequencies, codeLengthLengths);
-            int[] order = rhgsz.edfwy;
+            int[] codeLengthLengths = HuffmanTables.GetCodeLengths(frequencies);
+            int codeBits = HuffmanTables.CountBits(frequencies, codeLengthLengths);
+            int[] order = HuffmanTables.CodeLengthOrder;
             int codeLengthCount = 19;
             while (codeLengthCount > 4 && codeLengthLengths[order[codeLengthCount - 1]] == 0) {
                 codeLengthCount--;
@@ -866,29 +868,29 @@ internal sealed class Deflate
     public sealed class TokenList
     {
         internal int ByteCount;
-        internal rhgta Symbols = new rhgta();
-        internal rhgta ExtraBits = new rhgta();
+        internal System.Collections.Generic.List<ushort> Symbols = new System.Collections.Generic.List<ushort>();
+        internal System.Collections.Generic.List<ushort> ExtraBits = new System.Collections.Generic.List<ushort>();
         public TokenList() {
         }
         public void AddLiteral(byte value) {
-            Symbols.bnamk(value);
+            Symbols.Add(value);
             ByteCount++;
         }
         public void AddMatch(int distance, int length) {
             int lengthCode, lengthExtra, lengthExtraBits;
             int distanceCode, distanceExtra, distanceExtraBits;
-            rhgsz.bnamb(length, out lengthCode, out lengthExtra, out lengthExtraBits);
-            rhgsz.bnamc(distance, out distanceCode, out distanceExtra, out distanceExtraBits);
-            Symbols.bnamk((ushort)lengthCode);
-            Symbols.bnamk((ushort)lengthExtra);
-            ExtraBits.bnamk((byte)lengthExtraBits);
-            Symbols.bnamk((ushort)distanceCode);
-            Symbols.bnamk((ushort)distanceExtra);
-            ExtraBits.bnamk((byte)distanceExtraBits);
+            HuffmanTables.GetLengthCode(length, out lengthCode, out lengthExtra, out lengthExtraBits);
+            HuffmanTables.GetDistanceCode(distance, out distanceCode, out distanceExtra, out distanceExtraBits);
+            Symbols.Add((ushort)lengthCode);
+            Symbols.Add((ushort)lengthExtra);
+            ExtraBits.Add((byte)lengthExtraBits);
+            Symbols.Add((ushort)distanceCode);
+            Symbols.Add((ushort)distanceExtra);
+            ExtraBits.Add((byte)distanceExtraBits);
             ByteCount += length;
         }
         internal void AddEndOfBlock() {
-            Symbols.bnamk(256);
+            Symbols.Add(256);
         }
     }
     /// <summary>
