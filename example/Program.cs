@@ -1,6 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
+using CytaTro.Server.DraroTec;
+using CytaTro.Server.DraroTec.Helper;
+using CytaTro.Server.DraroTec.Helpers;
 using Microsoft.Extensions.Logging;
+using RoyalDocument;
 using ValviRex.Core.Collections;
 using ValviRex.Extensions.Logging;
 
@@ -12,6 +17,7 @@ namespace Example
 		{
 			Core();
 			Logging();
+			DraroTec();
 		}
 
 		private sealed class Node : TreeNode
@@ -95,6 +101,64 @@ namespace Example
 			}
 
 			Console.WriteLine(reader.Read);
+		}
+
+		/// <summary>
+		///     The server's configuration; loading, saving and applying it are the server's.
+		/// </summary>
+		private sealed class ServerConfig : BradeVanConfigBase
+		{
+			public override void Load()
+			{
+			}
+
+			public override void Save()
+			{
+			}
+
+			public override void Apply()
+			{
+			}
+		}
+
+		private static RUDataSet ResultSet(string server, params string[] names)
+		{
+			RUDataTable table = new RUDataTable(SharedUtils.DATATABLE_RESULT);
+			table.Columns.Add(new RUDataColumn { Name = "Server", DataType = "System.String" });
+			table.Columns.Add(new RUDataColumn { Name = "Name", DataType = "System.String" });
+			foreach (string name in names)
+			{
+				RUDataRow row = new RUDataRow();
+				row.ItemArray.AddRange(new object[] { server, name });
+				table.Rows.Add(row);
+			}
+
+			RUDataSet dataSet = new RUDataSet();
+			dataSet.Tables.Add(table);
+			return dataSet;
+		}
+
+		private static void DraroTec()
+		{
+			Console.WriteLine("== 003_DraroTec");
+			ServerConfig config = new ServerConfig();
+			Console.WriteLine("ToString:");
+			Console.Write(config.ToString("\n", "  "));
+			Dictionary<string, string> data = config.ToData();
+			Console.WriteLine($"ToData: {data.Count} entries, Port={data["Port"]}, WorkerAccountSettings.Domain='{data["WorkerAccountSettings.Domain"]}'");
+
+			DraroTecResponse response = new DraroTecResponse();
+			response.Responses.Add(new DraroTecSingleResponse { RUDataSet = ResultSet("server1", "alpha", "beta") });
+			response.Responses.Add(new DraroTecSingleResponse { RUDataSet = ResultSet("server2", "gamma") });
+			DataTable merged = SharedUtils.GetMergedResultTables(response);
+			Console.WriteLine($"GetMergedResultTables: {merged.Rows.Count} rows");
+			foreach (DataRow row in merged.Rows)
+			{
+				Console.WriteLine("  " + string.Join(" | ", row.ItemArray));
+			}
+
+			Console.WriteLine($"Map: linux -> {SecureGatewayClientSoftwareMapper.Map("linux")}, darwin -> {SecureGatewayClientSoftwareMapper.Map("darwin")}");
+			Console.WriteLine($"DestinationIsLocalhost(localhost): {NetworkHelper.DestinationIsLocalhost(new List<string>(), "localhost")}");
 		}
 	}
 }

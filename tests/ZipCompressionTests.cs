@@ -1,7 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
-using ICSharpCode.SharpZipLib.Zip.Compression;
+using ZipInflater = ICSharpCode.SharpZipLib.Zip.Compression.Inflater;
 using Xunit;
 
 namespace Tests
@@ -12,7 +12,7 @@ namespace Tests
 		private static byte[] Inflate(byte[] data)
 		{
 			MemoryStream output = new MemoryStream();
-			Inflater.Inflate(new MemoryStream(data), output);
+			ZipInflater.Inflate(new MemoryStream(data), output);
 			return output.ToArray();
 		}
 

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using ValviRex.Core.Utilities;
 
 sealed class Inflater
 {
@@ -96,16 +97,16 @@ sealed class Inflater
             else if (this.blockType == FixedBlockType)
             {
                 this.storedBytesLeft = 0;
-                this.huffmanTrees = ftxod.xofit;
+                this.huffmanTrees = HuffmanTables.FixedTrees;
                 this.blockEnded = false;
             }
             else if (this.blockType == DynamicBlockType)
             {
-                ftxof[] literalLengths;
-                ftxof[] distanceLengths;
+                HuffmanCode[] literalLengths;
+                HuffmanCode[] distanceLengths;
                 this.ReadDynamicTrees(this.bitReader, out literalLengths, out distanceLengths);
                 this.storedBytesLeft = 0;
-                this.huffmanTrees = ftxod.qtmtb(literalLengths, distanceLengths);
+                this.huffmanTrees = HuffmanTables.CreateTrees(literalLengths, distanceLengths);
                 this.blockEnded = false;
             }
             this.bitPosition = this.bitReader.Position;
@@ -139,7 +140,7 @@ sealed class Inflater
                 {
                     do
                     {
-                        int symbol = DecodeSymbol(this.bitReader, this.huffmanTrees.xofio);
+                        int symbol = DecodeSymbol(this.bitReader, this.huffmanTrees.LiteralTree);
                         // Symbol 256 ends the block. 0-255 are literals and 257-285 are lengths.
                         this.blockEnded = symbol == EndOfBlockSymbol;
                         if (this.blockEnded)
@@ -160,7 +161,7 @@ sealed class Inflater
                         if (symbol <= LastLengthSymbol)
                         {
                             int length = ReadLength(this.bitReader, symbol);
-                            int distance = ReadDistance(this.bitReader, this.huffmanTrees.xofiz);
+                            int distance = ReadDistance(this.bitReader, this.huffmanTrees.DistanceTree);
                             // Distances must be 1 up to the window size. A zero or larger value
                             // could not be served by ReadBack.
                             if (distance <= 0 || distance > this.window.Size)
@@ -231,26 +232,26 @@ sealed class Inflater
             }
         }
 
-        private static int DecodeSymbol(Inflater.BitReader reader, ftxog node)
+        private static int DecodeSymbol(Inflater.BitReader reader, HuffmanNode node)
         {
-            // Leaves carry the symbol. A 1-bit follows xofip and a 0-bit follows xofja. Reaching
+            // Leaves carry the symbol. A 1-bit follows One and a 0-bit follows Zero. Reaching
             // null means the bits match no code.
-            while (node != null && !node.xofio)
+            while (node != null && !node.IsLeaf)
             {
-                node = reader.ReadBits(1) > 0 ? node.xofip : node.xofja;
+                node = reader.ReadBits(1) > 0 ? node.One : node.Zero;
             }
             if (node == null)
             {
                 throw new InvalidDataException("Invalid Huffman code.");
             }
-            return node.xofiz;
+            return node.Value;
         }
 
         private static int ReadLength(Inflater.BitReader reader, int symbol)
         {
             int baseLength;
             int extraBits;
-            ftxod.qtmte(symbol, out baseLength, out extraBits);
+            HuffmanTables.GetLengthBase(symbol, out baseLength, out extraBits);
             if (extraBits > 0)
             {
                 return baseLength + reader.ReadBits(extraBits);
@@ -258,11 +259,11 @@ sealed class Inflater
             return baseLength;
         }
 
-        private static int ReadDistance(Inflater.BitReader reader, ftxog tree)
+        private static int ReadDistance(Inflater.BitReader reader, HuffmanNode tree)
         {
             int code = DecodeSymbol(reader, tree);
-            int baseDistance = ftxod.xofix[code];
-            int extraBits = ftxod.xofiy[code];
+            int baseDistance = HuffmanTables.DistanceBase[code];
+            int extraBits = HuffmanTables.DistanceExtraBits[code];
             if (extraBits > 0)
             {
                 return baseDistance + reader.ReadBits(extraBits);
@@ -270,40 +271,40 @@ sealed class Inflater
             return baseDistance;
         }
 
-        private void ReadDynamicTrees(Inflater.BitReader reader, out ftxof[] literalLengths, out ftxof[] distanceLengths)
+        private void ReadDynamicTrees(Inflater.BitReader reader, out HuffmanCode[] literalLengths, out HuffmanCode[] distanceLengths)
         {
             // Counts are 257-288 literal/length codes, 1-32 distance codes and 4-19 code-length
             // codes.
             int literalCount = reader.ReadBits(5) + 257;
             int distanceCount = reader.ReadBits(5) + 1;
             int codeLengthCount = reader.ReadBits(4) + 4;
-            int[] order = ftxod.xofiu;
+            int[] order = HuffmanTables.CodeLengthOrder;
             int[] codeLengths = new int[19];
             for (int i = 0; i < codeLengthCount; i++)
             {
-                // Code-length code lengths arrive in the permuted order from ftxod.xofiu. Entries
+                // Code-length code lengths arrive in the permuted order from HuffmanTables.CodeLengthOrder. Entries
                 // not sent stay 0.
                 codeLengths[order[i]] = reader.ReadBits(3);
             }
-            ftxog codeLengthTree = ftxod.qtmtc(ftxod.qtmsz(codeLengths));
+            HuffmanNode codeLengthTree = HuffmanTables.BuildTree(HuffmanTables.CreateCodes(codeLengths));
             // Literal and distance lengths are read as one sequence, so a repeat may cross from
             // one set into the other.
             int[] lengths = ReadCodeLengths(reader, codeLengthTree, literalCount + distanceCount);
-            literalLengths = new ftxof[literalCount];
+            literalLengths = new HuffmanCode[literalCount];
             for (int j = 0; j < literalCount; j++)
             {
-                literalLengths[j].xofiz = lengths[j];
+                literalLengths[j].Length = lengths[j];
             }
-            ftxod.qtmta(literalLengths);
-            distanceLengths = new ftxof[distanceCount];
+            HuffmanTables.AssignCodes(literalLengths);
+            distanceLengths = new HuffmanCode[distanceCount];
             for (int k = 0; k < distanceCount; k++)
             {
-                distanceLengths[k].xofiz = lengths[k + literalCount];
+                distanceLengths[k].Length = lengths[k + literalCount];
             }
-            ftxod.qtmta(distanceLengths);
+            HuffmanTables.AssignCodes(distanceLengths);
         }
 
-        private static int[] ReadCodeLengths(Inflater.BitReader reader, ftxog tree, int count)
+        private static int[] ReadCodeLengths(Inflater.BitReader reader, HuffmanNode tree, int count)
         {
             int[] lengths = new int[count];
             for (int i = 0; i < count; i++)
@@ -355,7 +356,7 @@ sealed class Inflater
 
         private Inflater.BitReader bitReader;
 
-        private ftxoh huffmanTrees;
+        private HuffmanTrees huffmanTrees;
 
         private bool isFinalBlock;
 

@@ -386,7 +386,7 @@ namespace CytaTro.Server.DraroTec
             sb.Append(ObjectDelimiter + "WorkerAccountSettings.UseWorkerAccount=" + WorkerAccountSettings.UseWorkerAccount.ToString() + LineDelimiter);
 
             sb.Append(ObjectDelimiter + "WorkerAccountSettings.ExecuteAsUser=" + WorkerAccountSettings.ExecuteAsUser.ToString() + LineDelimiter);
-            sb.Append(ObjectDelimiter + "WorkerAccountSettings.LogOnUser=" + WorkerAccountSettings.LogOnUser.ToString() + LineDelimiter);
+            sb.Append(ObjectDelimiter + "WorkerAccountSettings.LogOnUser=" + WorkerAccountSettings.Username.ToString() + LineDelimiter);
             // The password is written as a fixed mask and never as its real value, so the output
             // has the same length whatever the password is.
             sb.Append(ObjectDelimiter + "WorkerAccountSettings.LogOnPassword=" + "********" + LineDelimiter);
@@ -505,8 +505,8 @@ namespace CytaTro.Server.DraroTec
             data.Add("WorkerAccountSettings.UseWorkerAccount", WorkerAccountSettings.UseWorkerAccount.ToString());
 
             data.Add("WorkerAccountSettings.ExecuteAsUser", WorkerAccountSettings.ExecuteAsUser.ToString());
-            data.Add("WorkerAccountSettings.LogOnUser", WorkerAccountSettings.LogOnUser.ToString());
-            data.Add("WorkerAccountSettings.LogOnPassword", WorkerAccountSettings.LogOnPassword.ToString());
+            data.Add("WorkerAccountSettings.LogOnUser", WorkerAccountSettings.Username.ToString());
+            data.Add("WorkerAccountSettings.LogOnPassword", WorkerAccountSettings.Password.ToString());
             data.Add("WorkerAccountSettings.Domain", WorkerAccountSettings.Domain.ToString());
             data.Add("WorkerAccountSettings.LogonType", WorkerAccountSettings.LogonType.ToString());
             data.Add("WorkerAccountSettings.LogonProvider", WorkerAccountSettings.LogonProvider.ToString());
@@ -623,8 +623,8 @@ namespace CytaTro.Server.DraroTec
             sb.Append("<WorkerAccountSettings.UseWorkerAccount>" + WorkerAccountSettings.UseWorkerAccount.ToString() + "</WorkerAccountSettings.UseWorkerAccount>");
 
             sb.Append("<WorkerAccountSettings.ExecuteAsUser>" + WorkerAccountSettings.ExecuteAsUser.ToString() + "</WorkerAccountSettings.ExecuteAsUser>");
-            sb.Append("<WorkerAccountSettings.LogOnUser>" + LogHandler.EscapeXML(WorkerAccountSettings.LogOnUser.ToString()) + "</WorkerAccountSettings.LogOnUser>");
-            sb.Append("<WorkerAccountSettings.LogOnPassword>" + LogHandler.EscapeXML(WorkerAccountSettings.LogOnPassword.ToString()) + "</WorkerAccountSettings.LogOnPassword>");
+            sb.Append("<WorkerAccountSettings.LogOnUser>" + LogHandler.EscapeXML(WorkerAccountSettings.Username.ToString()) + "</WorkerAccountSettings.LogOnUser>");
+            sb.Append("<WorkerAccountSettings.LogOnPassword>" + LogHandler.EscapeXML(WorkerAccountSettings.Password.ToString()) + "</WorkerAccountSettings.LogOnPassword>");
             sb.Append("<WorkerAccountSettings.Domain>" + LogHandler.EscapeXML(WorkerAccountSettings.Domain.ToString()) + "</WorkerAccountSettings.Domain>");
             sb.Append("<WorkerAccountSettings.LogonType>" + LogHandler.EscapeXML(WorkerAccountSettings.LogonType.ToString()) + "</WorkerAccountSettings.LogonType>");
             sb.Append("<WorkerAccountSettings.LogonProvider>" + LogHandler.EscapeXML(WorkerAccountSettings.LogonProvider.ToString()) + "</WorkerAccountSettings.LogonProvider>");

@@ -1,0 +1,32 @@
+using System.Collections.Generic;
+using RoyalDocument;
+
+namespace CytaTro.Server.DraroTec
+{
+    /// <summary>
+    /// The answer to a request: one result set for each server the request reached.
+    /// </summary>
+    public class DraroTecResponse
+    {
+        public List<DraroTecSingleResponse> Responses { get; } = new List<DraroTecSingleResponse>();
+    }
+
+    public class DraroTecSingleResponse
+    {
+        public RUDataSet RUDataSet { get; set; }
+    }
+
+    /// <summary>
+    /// A request to a management endpoint.
+    /// </summary>
+    public class DraroTecRequest
+    {
+    }
+
+    /// <summary>
+    /// How the client reaches the hosting service.
+    /// </summary>
+    public class DraroTecHostingConfig
+    {
+    }
+}
