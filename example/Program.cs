@@ -1,9 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Linq;
 using CytaTro.Server.DraroTec;
 using CytaTro.Server.DraroTec.Helper;
 using CytaTro.Server.DraroTec.Helpers;
+using DraroTec.ManagementEndpoint.Module;
+using DraroTec.ManagementEndpoint.Module.Helper;
+using DraroTec.ManagementEndpoint.Module.Processes;
 using Microsoft.Extensions.Logging;
 using RoyalDocument;
 using ValviRex.Core.Collections;
@@ -18,6 +22,7 @@ namespace Example
 			Core();
 			Logging();
 			DraroTec();
+			ManagementEndpoint();
 		}
 
 		private sealed class Node : TreeNode
@@ -159,6 +164,31 @@ namespace Example
 
 			Console.WriteLine($"Map: linux -> {SecureGatewayClientSoftwareMapper.Map("linux")}, darwin -> {SecureGatewayClientSoftwareMapper.Map("darwin")}");
 			Console.WriteLine($"DestinationIsLocalhost(localhost): {NetworkHelper.DestinationIsLocalhost(new List<string>(), "localhost")}");
+		}
+
+		private static void ManagementEndpoint()
+		{
+			Console.WriteLine("== 005 and 008: the management endpoint module");
+			DraroTecRequest request = new DraroTecRequest { Server = Environment.MachineName };
+			request.Arguments["limit"] = "5";
+			request.Arguments["offset"] = "2";
+			ResponseBuilder builder = new ResponseBuilder();
+			new ModuleCommand_ListProcesses().HandleRequest(request, builder);
+
+			RUDataTable result = SharedUtils.GetResultTable(builder.RUDataSet);
+			List<string> columns = result.Columns.Select(column => column.Name).ToList();
+			Console.WriteLine($"Columns ({columns.Count}): {string.Join(", ", columns)}");
+			foreach (RUDataRow row in result.Rows)
+			{
+				Console.WriteLine($"  ProcessId={row[columns.IndexOf("ProcessId")]} Name={row[0]} ParentProcessId={row[columns.IndexOf("ParentProcessId")]} "
+					+ $"ThreadCount={row[columns.IndexOf("ThreadCount")]} CreationDate={row[columns.IndexOf("CreationDate")]}");
+			}
+
+			Console.WriteLine($"Status: {SharedUtils.GetMetaDataTableValue(builder.RUDataSet, SharedUtils.METADATA_RETURNCODE)}");
+			Console.WriteLine($"SplitCamelCase(HTMLParser): {"HTMLParser".SplitCamelCase()}");
+			Console.WriteLine($"GetUserFromString: {@"CORP\jane".GetUserFromString()}, {"jane@corp.example".GetUserFromString()}");
+			Console.WriteLine($"ParseCIM_DATETIME(20240102030405.123456+000): {WmiHelper.ParseCIM_DATETIME("20240102030405.123456+000"):O}");
+			Console.WriteLine($"ParseCIM_DateTime2(20240102030405.123456+060): {WmiHelper.ParseCIM_DateTime2("20240102030405.123456+060"):O}");
 		}
 	}
 }

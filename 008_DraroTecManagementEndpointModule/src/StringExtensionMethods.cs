@@ -9,7 +9,7 @@ namespace DraroTec.ManagementEndpoint.Module.Helper
         {
             return Regex.Replace(
                     str,
-                    @"(\P{Ll})\P{Ll}\p{Ll}",
+                    @"(\P{Ll})(\P{Ll}\p{Ll})",
                     "$1 $2", RegexOptions.Compiled).Trim();
         }
 

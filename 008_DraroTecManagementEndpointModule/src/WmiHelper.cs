@@ -13,7 +13,7 @@ namespace DraroTec.ManagementEndpoint.Module.Helper
             string year = CIM_DateTime.Substring(0, 21);
             string timeZoneOffset = CIM_DateTime.Substring(21, 4);
 
-            DateTime dt = DateTime.ParseExact(year, "yyyyMMddHHmmss.fff", null);
+            DateTime dt = DateTime.ParseExact(year, "yyyyMMddHHmmss.ffffff", null);
             dt = DateTime.SpecifyKind(dt, DateTimeKind.Utc);
 
             return dt;

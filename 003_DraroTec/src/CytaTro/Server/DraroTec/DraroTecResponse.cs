@@ -21,6 +21,15 @@ namespace CytaTro.Server.DraroTec
     /// </summary>
     public class DraroTecRequest
     {
+        /// <summary>
+        /// The server the request targets.
+        /// </summary>
+        public string Server { get; set; }
+
+        /// <summary>
+        /// The request's argument values by name.
+        /// </summary>
+        public Dictionary<string, string> Arguments { get; } = new Dictionary<string, string>();
     }
 
     /// <summary>
