@@ -23,9 +23,7 @@ namespace Tests
 
 		public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception exception, Func<TState, Exception, string> formatter)
 		{
-			List<object> scopes = new List<object>();
-			Scopes.ForEachScope((scope, list) => list.Add(scope), scopes);
-			Entries.Add((logLevel, formatter(state, exception), scopes));
+			Entries.Add((logLevel, formatter(state, exception), OpenScopes()));
 		}
 
 		public List<object> OpenScopes()
