@@ -185,7 +185,7 @@ namespace Example
 			}
 
 			Console.WriteLine($"Status: {SharedUtils.GetMetaDataTableValue(builder.RUDataSet, SharedUtils.METADATA_RETURNCODE)}");
-			Console.WriteLine($"SplitCamelCase(HTMLParser): {"HTMLParser".SplitCamelCase()}");
+			Console.WriteLine($"SplitCamelCase(HTMLParser, ListProcessesCommand): {"HTMLParser".SplitCamelCase()}, {"ListProcessesCommand".SplitCamelCase()}");
 			Console.WriteLine($"GetUserFromString: {@"CORP\jane".GetUserFromString()}, {"jane@corp.example".GetUserFromString()}");
 			Console.WriteLine($"ParseCIM_DATETIME(20240102030405.123456+000): {WmiHelper.ParseCIM_DATETIME("20240102030405.123456+000"):O}");
 			Console.WriteLine($"ParseCIM_DateTime2(20240102030405.123456+060): {WmiHelper.ParseCIM_DateTime2("20240102030405.123456+060"):O}");

@@ -73,6 +73,7 @@ namespace Tests
 		public void SplitsCamelCaseAndReadsUsers()
 		{
 			Assert.Equal("HTML Parser", "HTMLParser".SplitCamelCase());
+			Assert.Equal("Get User From String", "GetUserFromString".SplitCamelCase());
 			Assert.Equal("jane", @"CORP\jane".GetUserFromString());
 			Assert.Equal("jane", "jane@corp.example".GetUserFromString());
 		}

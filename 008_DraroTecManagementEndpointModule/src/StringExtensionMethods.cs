@@ -8,9 +8,12 @@ namespace DraroTec.ManagementEndpoint.Module.Helper
         public static string SplitCamelCase(this string str)
         {
             return Regex.Replace(
+                Regex.Replace(
                     str,
                     @"(\P{Ll})(\P{Ll}\p{Ll})",
-                    "$1 $2", RegexOptions.Compiled).Trim();
+                    "$1 $2", RegexOptions.Compiled),
+                @"(\p{Ll})(\P{Ll})",
+                "$1 $2", RegexOptions.Compiled).Trim();
         }
 
         public static string GetUserFromString(this string x)
