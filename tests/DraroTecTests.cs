@@ -16,7 +16,7 @@ namespace Tests
 {
 	public class ConfigTests
 	{
-		private sealed class Config : BradeVanConfigBase
+		internal sealed class Config : BradeVanConfigBase
 		{
 			public override void Load()
 			{
@@ -223,6 +223,12 @@ namespace Tests
 			Connection connection = new Connection { Credentials = new Credentials { User = "u", Secret = "s" } };
 			SharedUtils.OverwriteSensitiveProperties(connection);
 			Assert.Equal(("u", "***"), (connection.Credentials.User, connection.Credentials.Secret));
+
+			ConfigTests.Config config = new ConfigTests.Config();
+			config.WorkerAccountSettings.Username = "worker";
+			config.ProxySettings.Address = "proxy";
+			SharedUtils.OverwriteSensitiveProperties(config);
+			Assert.Equal(("worker", "proxy"), (config.WorkerAccountSettings.Username, config.ProxySettings.Address));
 		}
 	}
 

@@ -20,7 +20,7 @@ namespace CytaTro.Server.DraroTec
         /// <summary>
         /// A new instance on each call, so two configs share no settings object.
         /// </summary>
-        public static ProxySettings Default => new ProxySettings();
+        internal static ProxySettings Default => new ProxySettings();
 
         public void FillToStringBuilder(string objectDelimiter, string lineDelimiter, StringBuilder sb)
         {

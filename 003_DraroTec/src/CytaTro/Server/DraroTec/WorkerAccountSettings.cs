@@ -22,7 +22,7 @@ namespace CytaTro.Server.DraroTec
         /// <summary>
         /// A new instance on each call, so two configs share no settings object.
         /// </summary>
-        public static WorkerAccountSettings Default => new WorkerAccountSettings();
+        internal static WorkerAccountSettings Default => new WorkerAccountSettings();
 
         public WorkerAccountSettings()
         {
