@@ -29,6 +29,20 @@ namespace Tests
 		}
 
 		[Fact]
+		public void EnumeratesValuesAsTheyWereWhileAddedTo()
+		{
+			RollingList<int> list = new RollingList<int>(3, RollingOrder.NewestLast) { 1, 2 };
+			List<int> seen = new List<int>();
+			foreach (int value in list)
+			{
+				seen.Add(value);
+				list.Add(value + 10);
+			}
+
+			Assert.Equal(new[] { 1, 2 }, seen);
+		}
+
+		[Fact]
 		public void RefusesCapacityZero()
 		{
 			Assert.Throws<ArgumentException>(() => new RollingList<int>(0, RollingOrder.NewestFirst));
@@ -130,6 +144,21 @@ namespace Tests
 			return output.ToArray();
 		}
 
+		/// <summary>
+		///     Hands out at most 100 bytes a read, as a network stream may.
+		/// </summary>
+		internal sealed class TrickleStream : MemoryStream
+		{
+			public TrickleStream(byte[] data)
+				: base(data)
+			{
+			}
+
+			public override int Read(byte[] buffer, int offset, int count) => base.Read(buffer, offset, Math.Min(count, 100));
+
+			public override int Read(Span<byte> buffer) => base.Read(buffer.Slice(0, Math.Min(buffer.Length, 100)));
+		}
+
 		internal static byte[] RandomBytes(int count)
 		{
 			byte[] data = new byte[count];
@@ -171,6 +200,28 @@ namespace Tests
 			});
 
 			Assert.Equal(text.Concat(random).ToArray(), Decompress(compressed));
+		}
+
+		[Fact]
+		public void CloseByAWriterEndsTheStream()
+		{
+			MemoryStream output = new MemoryStream();
+			using (StreamWriter writer = new StreamWriter(new Deflater.DeflateOutputStream(output)))
+			{
+				writer.Write("hello");
+			}
+
+			Assert.False(output.CanWrite);
+			Assert.Equal("hello", Encoding.ASCII.GetString(Decompress(output.ToArray())));
+		}
+
+		[Fact]
+		public void ReadsStoredBlockGivenInPieces()
+		{
+			byte[] random = RandomBytes(3000);
+			MemoryStream output = new MemoryStream();
+			DeflateDecoder.Decompress(new TrickleStream(Compress(s => s.Write(random, 0, random.Length))), output);
+			Assert.Equal(random, output.ToArray());
 		}
 	}
 }

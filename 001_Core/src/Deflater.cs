@@ -147,10 +147,11 @@ internal sealed class Deflater
 		}
 
 		/// <summary>
-		/// Finish must run while the encoder and buffer still exist, so it comes before they are
-		/// dropped. The isOpen guard means a second Dispose writes no second final block.
+		/// Close and Dispose both end here. Finish must run while the encoder and buffer still
+		/// exist, so it comes before they are dropped. The isOpen guard means a second Dispose
+		/// writes no second final block.
 		/// </summary>
-		void IDisposable.Dispose()
+		protected override void Dispose(bool disposing)
 		{
 			if (isOpen)
 			{
@@ -164,7 +165,7 @@ internal sealed class Deflater
 				}
 				isOpen = false;
 			}
-			Dispose();
+			base.Dispose(disposing);
 		}
 	}
 
@@ -700,7 +701,7 @@ internal sealed class Deflater
 			TokenBuffer tokens = new TokenBuffer();
 			for (int i = 0; i < count; i++)
 			{
-				tokens.AddLiteral(data[i]);
+				tokens.AddLiteral(data[offset + i]);
 			}
 			return tokens;
 		}

@@ -97,7 +97,8 @@ namespace ValviRex.Core.Collections
 		}
 
 		/// <summary>
-		///     Provides an enumerator of the current rolling list.
+		///     Provides an enumerator of a copy of the current rolling list, so adding or clearing
+		///     while it is walked changes nothing it reads.
 		/// </summary>
 		public IEnumerator<T> GetEnumerator()
 		{
@@ -105,7 +106,7 @@ namespace ValviRex.Core.Collections
 
 			lock (_syncObject)
 			{
-				enumerator = _values.AsEnumerable().GetEnumerator();
+				enumerator = _values.ToList().GetEnumerator();
 			}
 
 			return enumerator;

@@ -98,6 +98,10 @@ namespace ValviRex.Core.Utilities
                     trees = HuffmanTables.CreateTrees(literalCodes, distanceCodes);
                     blockEnded = false;
                     }
+                else
+                    {
+                    throw new InvalidDataException("Unknown block type.");
+                    }
                 blockEnd = input.Position;
                 return true;
                 }
@@ -352,8 +356,8 @@ namespace ValviRex.Core.Utilities
 
             internal void ReadBytes(byte[] buffer, int offset, int count)
                 {
-                int read = stream.Read(buffer, offset, count);
-                Position += read << 3;
+                stream.ReadExactly(buffer, offset, count);
+                Position += count << 3;
                 }
             }
 
