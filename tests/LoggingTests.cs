@@ -124,11 +124,17 @@ namespace Tests
 			Deflate.BlockEncoder.DynamicBlockType = 5;
 			Deflate.BlockEncoder.StoredLengthMask = 15730;
 			MemoryStream output = new MemoryStream();
+			MemoryStream closed = new MemoryStream();
 			try
 			{
 				using (Deflate.CompressingStream stream = new Deflate.CompressingStream(output, true))
 				{
 					DeflaterTests.WriteMixed(stream);
+				}
+
+				using (StreamWriter writer = new StreamWriter(new Deflate.CompressingStream(closed)))
+				{
+					writer.Write("hello");
 				}
 			}
 			finally
@@ -138,6 +144,8 @@ namespace Tests
 			}
 
 			Assert.Equal(DeflaterTests.MixedParts.SelectMany(p => p).ToArray(), DeflaterTests.Decompress(output.ToArray()));
+			Assert.False(closed.CanWrite);
+			Assert.Equal("hello", System.Text.Encoding.ASCII.GetString(DeflaterTests.Decompress(closed.ToArray())));
 		}
 	}
 }

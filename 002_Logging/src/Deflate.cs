@@ -139,10 +139,10 @@ internal sealed class Deflate
             encoder.WriteEmptyBlock(false, true);
         }
         /// <summary>
-        /// The final block must be written before the base stream is disposed. The isOpen check
-        /// means a second Dispose writes nothing.
+        /// Close and Dispose both end here. The final block must be written before the base
+        /// stream is disposed. The isOpen check means a second Dispose writes nothing.
         /// </summary>
-        void System.IDisposable.Dispose() {
+        protected override void Dispose(bool disposing) {
             if (isOpen) {
                 Finish();
                 writeBuffer = null;
@@ -153,7 +153,7 @@ internal sealed class Deflate
                 }
                 isOpen = false;
             }
-            Dispose();
+            base.Dispose(disposing);
         }
     }
     /// <summary>
@@ -596,7 +596,7 @@ internal sealed class Deflate
         private Deflate.TokenList LiteralsOnly(byte[] data, int start, int count) {
             Deflate.TokenList tokens = new Deflate.TokenList();
             for (int i = 0; i < count; i++) {
-                tokens.AddLiteral(data[i]);
+                tokens.AddLiteral(data[start + i]);
             }
             return tokens;
         }
