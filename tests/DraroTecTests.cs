@@ -37,6 +37,7 @@ namespace Tests
 			Config config = new Config { IPAddress = "a<b", MFADuo_SecretKey = "duo-secret" };
 			config.WorkerAccountSettings.Username = "worker";
 			config.WorkerAccountSettings.Password = "worker-secret";
+			config.ProxySettings.Password = "proxy-secret";
 
 			string text = config.ToString();
 			Assert.Contains("\r\nPort=54899\r\n", text);
@@ -47,10 +48,12 @@ namespace Tests
 
 			Dictionary<string, string> data = config.ToData();
 			Assert.Equal("(uninitialized)", data["DraroTecInstallationGUID"]);
-			Assert.Equal("worker-secret", data["WorkerAccountSettings.LogOnPassword"]);
+			Assert.Equal("********", data["WorkerAccountSettings.LogOnPassword"]);
+			Assert.DoesNotContain(data.Values, value => value.Contains("secret"));
 			Assert.Equal("********", data["MFADuo_SecretKey"]);
 			Assert.Equal("0", data["ProxySettings.Port"]);
 
+			Assert.DoesNotContain("secret", config.ToXml());
 			XElement xml = XElement.Parse("<Config>" + config.ToXml() + "</Config>");
 			Assert.Equal("a<b", xml.Element("IPAddress").Value);
 			Assert.Equal("worker", xml.Element("WorkerAccountSettings.LogOnUser").Value);
@@ -257,9 +260,25 @@ namespace Tests
 		public void ReadsEncoderOutputSetToItsConstants()
 		{
 			byte[] compressed = DeflaterTests.CompressWith(4, 3, 6, 8, 10242, DeflaterTests.WriteMixed);
-			MemoryStream output = new MemoryStream();
-			global::Inflater.Decompress(new MemoryStream(compressed), output);
-			Assert.Equal(DeflaterTests.MixedParts.SelectMany(p => p).ToArray(), output.ToArray());
+			foreach (Stream input in new Stream[] { new MemoryStream(compressed), new DeflaterTests.TrickleStream(compressed) })
+			{
+				MemoryStream output = new MemoryStream();
+				global::Inflater.Decompress(input, output);
+				Assert.Equal(DeflaterTests.MixedParts.SelectMany(p => p).ToArray(), output.ToArray());
+			}
+		}
+
+		[Fact]
+		public void RepeatsNewestByteOfAStoredBlockLongerThanTheWindow()
+		{
+			// A stored block of 40000 bytes (type 3, its length XOR 10242), then a final fixed block
+			// (type 6) of length code 257 and distance code 0, which repeats the last byte 3 times.
+			byte[] data = Enumerable.Range(0, 40000).Select(i => (byte)(i % 251)).ToArray();
+			int length = 40000 ^ 10242;
+			byte[] compressed = new byte[] { 6, (byte)length, (byte)(length >> 8) }.Concat(data).Concat(new byte[] { 13, 8, 0 }).ToArray();
+			byte[] buffer = new byte[65536];
+			int read = new global::Inflater.Decoder(new MemoryStream(compressed)).Read(buffer, 0, buffer.Length);
+			Assert.Equal(data.Concat(new byte[] { 90, 90, 90 }), buffer.Take(read));
 		}
 	}
 }

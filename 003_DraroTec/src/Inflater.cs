@@ -80,8 +80,7 @@ sealed class Inflater
             this.blockStartBits = this.bitReader.Position;
             this.isFinalBlock = this.bitReader.ReadBits(1) > 0;
             // The type takes 4 bits after the final flag. A type matching none of the three codes
-            // leaves no tree and no stored length, so ReadBlockData yields 0 and the next header
-            // is read.
+            // is refused.
             this.blockType = this.bitReader.ReadBits(4);
             if (this.blockType == StoredBlockType)
             {
@@ -108,6 +107,10 @@ sealed class Inflater
                 this.storedBytesLeft = 0;
                 this.huffmanTrees = HuffmanTables.CreateTrees(literalLengths, distanceLengths);
                 this.blockEnded = false;
+            }
+            else
+            {
+                throw new InvalidDataException("Unknown block type.");
             }
             this.bitPosition = this.bitReader.Position;
             return true;
@@ -438,8 +441,8 @@ sealed class Inflater
 
         internal void ReadBytes(byte[] buffer, int offset, int count)
         {
-            int read = this.stream.Read(buffer, offset, count);
-            this.Position += read << 3;
+            this.stream.ReadExactly(buffer, offset, count);
+            this.Position += count << 3;
         }
 
         private uint bitBuffer;
@@ -476,7 +479,7 @@ sealed class Inflater
             this.TotalWritten += count;
             if (count >= this.Size)
             {
-                Array.Copy(data, offset, this.buffer, 0, this.Size);
+                Array.Copy(data, offset + count - this.Size, this.buffer, 0, this.Size);
                 this.position = 0;
                 return;
             }

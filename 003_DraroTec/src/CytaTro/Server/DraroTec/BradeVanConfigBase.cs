@@ -506,7 +506,7 @@ namespace CytaTro.Server.DraroTec
 
             data.Add("WorkerAccountSettings.ExecuteAsUser", WorkerAccountSettings.ExecuteAsUser.ToString());
             data.Add("WorkerAccountSettings.LogOnUser", WorkerAccountSettings.Username.ToString());
-            data.Add("WorkerAccountSettings.LogOnPassword", WorkerAccountSettings.Password.ToString());
+            data.Add("WorkerAccountSettings.LogOnPassword", "********");
             data.Add("WorkerAccountSettings.Domain", WorkerAccountSettings.Domain.ToString());
             data.Add("WorkerAccountSettings.LogonType", WorkerAccountSettings.LogonType.ToString());
             data.Add("WorkerAccountSettings.LogonProvider", WorkerAccountSettings.LogonProvider.ToString());
@@ -624,7 +624,7 @@ namespace CytaTro.Server.DraroTec
 
             sb.Append("<WorkerAccountSettings.ExecuteAsUser>" + WorkerAccountSettings.ExecuteAsUser.ToString() + "</WorkerAccountSettings.ExecuteAsUser>");
             sb.Append("<WorkerAccountSettings.LogOnUser>" + LogHandler.EscapeXML(WorkerAccountSettings.Username.ToString()) + "</WorkerAccountSettings.LogOnUser>");
-            sb.Append("<WorkerAccountSettings.LogOnPassword>" + LogHandler.EscapeXML(WorkerAccountSettings.Password.ToString()) + "</WorkerAccountSettings.LogOnPassword>");
+            sb.Append("<WorkerAccountSettings.LogOnPassword>********</WorkerAccountSettings.LogOnPassword>");
             sb.Append("<WorkerAccountSettings.Domain>" + LogHandler.EscapeXML(WorkerAccountSettings.Domain.ToString()) + "</WorkerAccountSettings.Domain>");
             sb.Append("<WorkerAccountSettings.LogonType>" + LogHandler.EscapeXML(WorkerAccountSettings.LogonType.ToString()) + "</WorkerAccountSettings.LogonType>");
             sb.Append("<WorkerAccountSettings.LogonProvider>" + LogHandler.EscapeXML(WorkerAccountSettings.LogonProvider.ToString()) + "</WorkerAccountSettings.LogonProvider>");

@@ -35,7 +35,7 @@ namespace CytaTro.Server.DraroTec
             data.Add("ProxySettings.Address", Address);
             data.Add("ProxySettings.Port", Port.ToString());
             data.Add("ProxySettings.UserName", UserName);
-            data.Add("ProxySettings.Password", Password);
+            data.Add("ProxySettings.Password", "********");
         }
 
         public void FillToXml(StringBuilder sb)
@@ -43,7 +43,7 @@ namespace CytaTro.Server.DraroTec
             sb.Append("<ProxySettings.Address>" + LogHandler.EscapeXML(Address) + "</ProxySettings.Address>");
             sb.Append("<ProxySettings.Port>" + Port + "</ProxySettings.Port>");
             sb.Append("<ProxySettings.UserName>" + LogHandler.EscapeXML(UserName) + "</ProxySettings.UserName>");
-            sb.Append("<ProxySettings.Password>" + LogHandler.EscapeXML(Password) + "</ProxySettings.Password>");
+            sb.Append("<ProxySettings.Password>********</ProxySettings.Password>");
         }
     }
 }
