@@ -172,6 +172,7 @@ namespace Example
 			DraroTecRequest request = new DraroTecRequest { Server = Environment.MachineName };
 			request.Arguments["limit"] = "5";
 			request.Arguments["offset"] = "2";
+			request.Arguments["owner"] = "true";
 			ResponseBuilder builder = new ResponseBuilder();
 			new ModuleCommand_ListProcesses().HandleRequest(request, builder);
 
@@ -181,7 +182,7 @@ namespace Example
 			foreach (RUDataRow row in result.Rows)
 			{
 				Console.WriteLine($"  ProcessId={row[columns.IndexOf("ProcessId")]} Name={row[0]} ParentProcessId={row[columns.IndexOf("ParentProcessId")]} "
-					+ $"ThreadCount={row[columns.IndexOf("ThreadCount")]} CreationDate={row[columns.IndexOf("CreationDate")]}");
+					+ $"ThreadCount={row[columns.IndexOf("ThreadCount")]} CreationDate={row[columns.IndexOf("CreationDate")]} Owner={row[columns.IndexOf("Path")]}");
 			}
 
 			Console.WriteLine($"Status: {SharedUtils.GetMetaDataTableValue(builder.RUDataSet, SharedUtils.METADATA_RETURNCODE)}");

@@ -59,11 +59,11 @@ namespace Tests
 		}
 
 		[Fact]
-		public void LooksUpOwnerWhenLimitValueReadsTrue()
+		public void LooksUpOwnerBesideANumericLimit()
 		{
-			var (columns, rows, _, _) = List(("limit", "true"));
+			var (columns, rows, _, _) = List(("limit", "100000"), ("owner", "true"));
 			RUDataRow own = Assert.Single(rows, row => Equals(row[columns.IndexOf("ProcessId")], (uint)Environment.ProcessId));
-			Assert.Equal($"{Environment.UserName}\\{Environment.MachineName}", own[columns.IndexOf("Path")]);
+			Assert.Equal($"{Environment.MachineName}\\{Environment.UserName}", own[columns.IndexOf("Path")]);
 		}
 	}
 

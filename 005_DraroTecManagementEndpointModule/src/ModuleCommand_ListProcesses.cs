@@ -17,6 +17,7 @@ namespace DraroTec.ManagementEndpoint.Module.Processes
     public class ModuleCommand_ListProcesses : RoyalManagementEndpointModuleCIMCommandBase
     {
         private static readonly string LIMIT = "limit";
+        private static readonly string OWNER = "owner";
 
         public override string Name => "listprocesses";
 
@@ -38,10 +39,12 @@ namespace DraroTec.ManagementEndpoint.Module.Processes
                 "Handle"
             };
             // Registers the optional "limit" argument that the base class reads, with 0 meaning
-            // unlimited. HandleRequest also reads this argument's value as the owner-lookup
-            // switch.
+            // unlimited, and the optional "owner" argument that HandleRequest reads as the
+            // owner-lookup switch.
             this.GetCommandArguments().Add(
                 new RoyalManagementEndpointModuleCommandArgument(LIMIT, "num", false, "Limit the number of processes in the result. When 0: no limit.", true));
+            this.GetCommandArguments().Add(
+                new RoyalManagementEndpointModuleCommandArgument(OWNER, "bool", false, "Look up the owner of each process.", true));
         }
 
         public override void HandleRequest(DraroTecRequest request, ResponseBuilder builder)
@@ -51,12 +54,12 @@ namespace DraroTec.ManagementEndpoint.Module.Processes
             base.HandleRequest(request, builder);
             var returnInstancePath = false;
 
-            // The value given for the limit argument is what decides whether each process owner is
+            // The value given for the owner argument is what decides whether each process owner is
             // looked up. Anything that Convert.ToBoolean cannot turn into a bool, a missing value
             // included, leaves it false.
             foreach (var arg in this.GetCommandArguments())
             {
-                if (arg.Name == LIMIT)
+                if (arg.Name == OWNER)
                 {
                     try
                     {
@@ -324,7 +327,7 @@ namespace DraroTec.ManagementEndpoint.Module.Processes
                 var inputArgs = new CimMethodParametersCollection();
                 // GetOwner reports the owner through its output parameters. The values read below
                 // come from OutParameters, not from this collection.
-                inputArgs.Add(CimMethodParameter.Create("Domain", "", Microsoft.Management.Infrastructure.CimType.String, Microsoft.Management.Infrastructure.CimFlags.In));
+                inputArgs.Add(CimMethodParameter.Create("Domain", "", Microsoft.Management.Infrastructure.CimType.String, Microsoft.Management.Infrastructure.CimFlags.Out));
                 inputArgs.Add(CimMethodParameter.Create("User", "", Microsoft.Management.Infrastructure.CimType.String, Microsoft.Management.Infrastructure.CimFlags.Out));
 
                 outParams = session.InvokeMethod(proc, "GetOwner", inputArgs);
@@ -332,9 +335,9 @@ namespace DraroTec.ManagementEndpoint.Module.Processes
                 string domain = (outParams.OutParameters["Domain"].Value ?? "").ToString();
                 string user = (outParams.OutParameters["User"].Value ?? "").ToString();
 
-                // The text is formatted as user, a backslash, then domain. Clients parsing this
-                // column depend on that order.
-                return $"{user}\\{domain}";
+                // The text is formatted as domain, a backslash, then user, as in the legacy path
+                // and as UserAccessControlHelper.ParseUserName reads it.
+                return $"{domain}\\{user}";
             }
             catch (Exception)
             {
@@ -551,9 +554,8 @@ namespace DraroTec.ManagementEndpoint.Module.Processes
                 int returnVal = Convert.ToInt32(obj.InvokeMethod("GetOwner", args));
                 if (returnVal == 0)
                 {
-                    // Output is args[1], a backslash, then args[0], which matches the
-                    // user-then-domain shape of the CIM path only if the array order lines up with
-                    // GetOwner's parameters.
+                    // GetOwner fills args in its parameter order, User then Domain, so the output
+                    // is domain, a backslash, then user, the same shape as the CIM path.
                     return $"{args[1]}\\{args[0]}";
                 }
                 else
