@@ -160,6 +160,10 @@ namespace TaltaBex
       {
         string text = this.GetEffectivePassword(useDefaultPassword, password);
         this.ValidatePassword(text);
+        if (cipherBytes.Length < 8)
+        {
+          throw global::nnlqgv.nnlqfm(global::alowg.awfbw(5220));
+        }
         Rfc2898DeriveBytes rfc2898DeriveBytes = new Rfc2898DeriveBytes(text, this.GetSalt(cipherBytes));
         MemoryStream memoryStream = new MemoryStream();
         try
@@ -418,7 +422,7 @@ internal class alowh
         generator.Emit(OpCodes.Ldarg_3);
         break;
       default:
-        generator.Emit(OpCodes.Ldarg_S, i);
+        generator.Emit(OpCodes.Ldarg_S, (byte)i);
         break;
       }
     }
