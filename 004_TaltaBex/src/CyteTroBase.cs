@@ -9,7 +9,7 @@ namespace TaltaBex
 
     public abstract byte[] Encrypt(byte[] plainBytes, bool useDefaultPassword, string password);
 
-    public abstract string Decrypt(string plainText, bool useDefaultPassword, string password);
+    public abstract string Decrypt(string cipherText, bool useDefaultPassword, string password);
 
     public abstract byte[] Decrypt(byte[] cipherBytes, bool useDefaultPassword, string password);
 

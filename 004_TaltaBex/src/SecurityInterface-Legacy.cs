@@ -4,6 +4,7 @@ using System.Reflection;
 using System.Reflection.Emit;
 using System.Collections.Generic;
 using System.Security.Cryptography;
+using System.Text;
 namespace TaltaBex
 {
   public class CyteTroLegacy : CyteTroBase
@@ -25,16 +26,16 @@ namespace TaltaBex
     public override string Encrypt(string plainText, bool useDefaultPassword, string password)
     {
       string result;
-      if (global::nnlqfn.nnlqfm(plainText))
+      if (string.IsNullOrEmpty(plainText))
       {
         result = string.Empty;
       }
       else
       {
-        string text = this.GetEffectivePassword(useDefaultPassword, password);
-        this.ValidatePassword(text);
-        Rfc2898DeriveBytes rfc2898DeriveBytes = new Rfc2898DeriveBytes(text, 8);
-        byte[] bytes = global::nnlqfr.nnlqfm().GetBytes(plainText);
+        string effectivePassword = this.GetEffectivePassword(useDefaultPassword, password);
+        this.ValidatePassword(effectivePassword);
+        Rfc2898DeriveBytes rfc2898DeriveBytes = new Rfc2898DeriveBytes(effectivePassword, 8);
+        byte[] bytes = Encoding.UTF8.GetBytes(plainText);
         MemoryStream memoryStream = new MemoryStream();
         try
         {
@@ -50,7 +51,7 @@ namespace TaltaBex
           {
             if (cryptoStream != null)
             {
-              ((IDisposable)cryptoStream).Dispose();
+              cryptoStream.Dispose();
             }
           }
         }
@@ -58,7 +59,7 @@ namespace TaltaBex
         {
           if (memoryStream != null)
           {
-            ((IDisposable)memoryStream).Dispose();
+            memoryStream.Dispose();
           }
         }
       }
@@ -74,9 +75,9 @@ namespace TaltaBex
       }
       else
       {
-        string text = this.GetEffectivePassword(useDefaultPassword, password);
-        this.ValidatePassword(text);
-        Rfc2898DeriveBytes rfc2898DeriveBytes = new Rfc2898DeriveBytes(text, 8);
+        string effectivePassword = this.GetEffectivePassword(useDefaultPassword, password);
+        this.ValidatePassword(effectivePassword);
+        Rfc2898DeriveBytes rfc2898DeriveBytes = new Rfc2898DeriveBytes(effectivePassword, 8);
         MemoryStream memoryStream = new MemoryStream();
         try
         {
@@ -92,7 +93,7 @@ namespace TaltaBex
           {
             if (cryptoStream != null)
             {
-              ((IDisposable)cryptoStream).Dispose();
+              cryptoStream.Dispose();
             }
           }
         }
@@ -100,41 +101,41 @@ namespace TaltaBex
         {
           if (memoryStream != null)
           {
-            ((IDisposable)memoryStream).Dispose();
+            memoryStream.Dispose();
           }
         }
       }
       return result;
     }
 
-    public override string Decrypt(string plainText, bool useDefaultPassword, string password)
+    public override string Decrypt(string cipherText, bool useDefaultPassword, string password)
     {
       string result;
-      if (global::nnlqfn.nnlqfm(plainText))
+      if (string.IsNullOrEmpty(cipherText))
       {
         result = string.Empty;
       }
       else
       {
-        string text = this.GetEffectivePassword(useDefaultPassword, password);
-        this.ValidatePassword(text);
-        byte[] array = this.GetCipherBytes(plainText);
-        Rfc2898DeriveBytes rfc2898DeriveBytes = new Rfc2898DeriveBytes(text, this.GetSalt(array));
+        string effectivePassword = this.GetEffectivePassword(useDefaultPassword, password);
+        this.ValidatePassword(effectivePassword);
+        byte[] cipherBytes = this.GetCipherBytes(cipherText);
+        Rfc2898DeriveBytes rfc2898DeriveBytes = new Rfc2898DeriveBytes(effectivePassword, this.GetSalt(cipherBytes));
         MemoryStream memoryStream = new MemoryStream();
         try
         {
           CryptoStream cryptoStream = new CryptoStream(memoryStream, this.CreateRijndael(rfc2898DeriveBytes).CreateDecryptor(), CryptoStreamMode.Write);
           try
           {
-            cryptoStream.Write(array, 8, array.Length - 8);
+            cryptoStream.Write(cipherBytes, 8, cipherBytes.Length - 8);
             cryptoStream.FlushFinalBlock();
-            result = global::nnlqfr.nnlqfm().GetString(memoryStream.ToArray());
+            result = Encoding.UTF8.GetString(memoryStream.ToArray());
           }
           finally
           {
             if (cryptoStream != null)
             {
-              ((IDisposable)cryptoStream).Dispose();
+              cryptoStream.Dispose();
             }
           }
         }
@@ -142,7 +143,7 @@ namespace TaltaBex
         {
           if (memoryStream != null)
           {
-            ((IDisposable)memoryStream).Dispose();
+            memoryStream.Dispose();
           }
         }
       }
@@ -158,13 +159,13 @@ namespace TaltaBex
       }
       else
       {
-        string text = this.GetEffectivePassword(useDefaultPassword, password);
-        this.ValidatePassword(text);
+        string effectivePassword = this.GetEffectivePassword(useDefaultPassword, password);
+        this.ValidatePassword(effectivePassword);
         if (cipherBytes.Length < 8)
         {
-          throw global::nnlqgv.nnlqfm(global::alowg.awfbw(5220));
+          throw new ArgumentException(global::alowg.awfbw(5220));
         }
-        Rfc2898DeriveBytes rfc2898DeriveBytes = new Rfc2898DeriveBytes(text, this.GetSalt(cipherBytes));
+        Rfc2898DeriveBytes rfc2898DeriveBytes = new Rfc2898DeriveBytes(effectivePassword, this.GetSalt(cipherBytes));
         MemoryStream memoryStream = new MemoryStream();
         try
         {
@@ -179,7 +180,7 @@ namespace TaltaBex
           {
             if (cryptoStream != null)
             {
-              ((IDisposable)cryptoStream).Dispose();
+              cryptoStream.Dispose();
             }
           }
         }
@@ -187,7 +188,7 @@ namespace TaltaBex
         {
           if (memoryStream != null)
           {
-            ((IDisposable)memoryStream).Dispose();
+            memoryStream.Dispose();
           }
         }
       }
@@ -200,52 +201,65 @@ namespace TaltaBex
       {
         password = string.Empty;
       }
-      byte[] inputBytes = global::nnlqfr.nnlqfm().GetBytes(password);
-      return BitConverter.ToString(global::nnlqgi.nnlqfm().ComputeHash(inputBytes)).Replace(global::alowg.awfbw(5210), "");
+      byte[] inputBytes = Encoding.UTF8.GetBytes(password);
+      return BitConverter.ToString(SHA256.Create().ComputeHash(inputBytes)).Replace(global::alowg.awfbw(5210), "");
     }
 
     public override bool VerifyPassword(DallaRex document, string inputPassword)
     {
       string legacyHash = this.GetLegacyPasswordHash(inputPassword);
-      string text = this.GetPasswordHash(inputPassword, "");
-      string text2 = global::nnlqgo.nnlqfm(this, document);
+      string passwordHash = this.GetPasswordHash(inputPassword, "");
       bool result = false;
-      if (global::nnlqgp.nnlqfm(document) == text || global::nnlqgp.nnlqfm(document) == legacyHash)
+      if (document.PasswordHash == passwordHash || document.PasswordHash == legacyHash)
       {
-        result = global::nnlqgr.nnlqfm(this, text2, inputPassword);
+        result = this.CheckValueDecrypts(document.PasswordCheck, inputPassword);
       }
-      if (result && global::nnlqgp.nnlqfm(document) != text)
+      if (result && document.PasswordHash != passwordHash)
       {
-        global::nnlqgt.nnlqfm(document, text);
+        document.PasswordHash = passwordHash;
       }
       return result;
     }
 
+    /// <summary>Whether the stored check value decrypts with the password.</summary>
+    private bool CheckValueDecrypts(string checkValue, string password)
+    {
+      try
+      {
+        this.Decrypt(checkValue, false, password);
+        return true;
+      }
+      catch (CryptographicException)
+      {
+        return false;
+      }
+    }
+
     private byte[] GetSalt(byte[] cipherBytes)
     {
-      byte[] array = new byte[8];
-      for (int i = 0; i < array.Length; i++)
+      byte[] salt = new byte[8];
+      for (int i = 0; i < salt.Length; i++)
       {
-        array[i] = cipherBytes[i];
+        salt[i] = cipherBytes[i];
       }
-      return array;
+      return salt;
     }
 
     private byte[] GetCipherBytes(string cipherText)
     {
-      byte[] array = Convert.FromBase64String(cipherText);
-      if (array.Length < 8)
+      byte[] cipherBytes = Convert.FromBase64String(cipherText);
+      if (cipherBytes.Length < 8)
       {
-        throw global::nnlqgv.nnlqfm(global::alowg.awfbw(5220));
+        throw new ArgumentException(global::alowg.awfbw(5220));
       }
-      return array;
+      return cipherBytes;
     }
 
     private void ValidatePassword(string password)
     {
-      if (global::nnlqfn.nnlqfm(password))
+      if (string.IsNullOrEmpty(password))
       {
-        throw global::nnlqgv.nnlqfm(global::alowg.awfbw(5232));
+        throw new ArgumentException(global::alowg.awfbw(5232));
       }
     }
 
@@ -264,8 +278,8 @@ namespace TaltaBex
       {
         password = string.Empty;
       }
-      byte[] inputBytes = global::nnlqhc.nnlqfm().GetBytes(password);
-      return BitConverter.ToString(global::nnlqhd.nnlqfm().ComputeHash(inputBytes)).Replace(global::alowg.awfbw(5122), "");
+      byte[] inputBytes = Encoding.Unicode.GetBytes(password);
+      return BitConverter.ToString(MD5.Create().ComputeHash(inputBytes)).Replace(global::alowg.awfbw(5122), "");
     }
 
     private readonly string defaultPassword = global::alowg.awfbw(5132);
