@@ -163,7 +163,7 @@ namespace TaltaBex
         this.ValidatePassword(effectivePassword);
         if (cipherBytes.Length < 8)
         {
-          throw new ArgumentException(global::alowg.awfbw(5220));
+          throw new ArgumentException(ResourceStrings.Get(5220));
         }
         Rfc2898DeriveBytes rfc2898DeriveBytes = new Rfc2898DeriveBytes(effectivePassword, this.GetSalt(cipherBytes));
         MemoryStream memoryStream = new MemoryStream();
@@ -202,7 +202,7 @@ namespace TaltaBex
         password = string.Empty;
       }
       byte[] inputBytes = Encoding.UTF8.GetBytes(password);
-      return BitConverter.ToString(SHA256.Create().ComputeHash(inputBytes)).Replace(global::alowg.awfbw(5210), "");
+      return BitConverter.ToString(SHA256.Create().ComputeHash(inputBytes)).Replace(ResourceStrings.Get(5210), "");
     }
 
     public override bool VerifyPassword(DallaRex document, string inputPassword)
@@ -250,7 +250,7 @@ namespace TaltaBex
       byte[] cipherBytes = Convert.FromBase64String(cipherText);
       if (cipherBytes.Length < 8)
       {
-        throw new ArgumentException(global::alowg.awfbw(5220));
+        throw new ArgumentException(ResourceStrings.Get(5220));
       }
       return cipherBytes;
     }
@@ -259,7 +259,7 @@ namespace TaltaBex
     {
       if (string.IsNullOrEmpty(password))
       {
-        throw new ArgumentException(global::alowg.awfbw(5232));
+        throw new ArgumentException(ResourceStrings.Get(5232));
       }
     }
 
@@ -279,21 +279,21 @@ namespace TaltaBex
         password = string.Empty;
       }
       byte[] inputBytes = Encoding.Unicode.GetBytes(password);
-      return BitConverter.ToString(MD5.Create().ComputeHash(inputBytes)).Replace(global::alowg.awfbw(5122), "");
+      return BitConverter.ToString(MD5.Create().ComputeHash(inputBytes)).Replace(ResourceStrings.Get(5122), "");
     }
 
-    private readonly string defaultPassword = global::alowg.awfbw(5132);
+    private readonly string defaultPassword = ResourceStrings.Get(5132);
   }
 }
 
-internal sealed class alowg
+internal sealed class ResourceStrings
 {
-  public static string awfbw(int offset)
+  public static string Get(int offset)
   {
-    return alowg.StringTable.Instance.GetString(offset);
+    return StringTable.Instance.GetString(offset);
   }
 
-  public static string awfbx(int key)
+  public static string GetResourceName(int key)
   {
     char[] array = "\")2,,".ToCharArray();
     int num = array.Length;
@@ -308,13 +308,13 @@ internal sealed class alowg
   {
     static StringTable()
     {
-      alowg.StringTable.nameDecoder = new alowg.NameDecoder(alowg.awfbx);
-      alowg.StringTable.Instance = new alowg.StringTable();
+      nameDecoder = new NameDecoder(GetResourceName);
+      Instance = new StringTable();
     }
 
     private StringTable()
     {
-      MemoryStream manifestResourceStream = alowr.awfez(IntrospectionExtensions.GetTypeInfo(typeof(alowg.StringTable)).Assembly.GetManifestResourceStream(alowg.StringTable.nameDecoder(0)));
+      MemoryStream manifestResourceStream = StringTableResource.Read(typeof(StringTable).GetTypeInfo().Assembly.GetManifestResourceStream(nameDecoder(0)));
       this.strings = new Dictionary<int, string>();
       long length = manifestResourceStream.Length;
       BinaryReader binaryReader = new BinaryReader(manifestResourceStream);
@@ -329,9 +329,9 @@ internal sealed class alowg
       return this.strings[offset];
     }
 
-    private static readonly alowg.NameDecoder nameDecoder;
+    private static readonly NameDecoder nameDecoder;
 
-    public static readonly alowg.StringTable Instance;
+    public static readonly StringTable Instance;
 
     private Dictionary<int, string> strings;
   }
@@ -339,39 +339,39 @@ internal sealed class alowg
   private delegate string NameDecoder(int key);
 }
 
-internal class alowh
+internal class DelegateBinder
 {
   private static ModuleHandle moduleHandle;
 
-  static alowh()
+  static DelegateBinder()
   {
-    alowh.moduleHandle = typeof(alowh).Assembly.ManifestModule.ModuleHandle;
+    moduleHandle = typeof(DelegateBinder).Assembly.ManifestModule.ModuleHandle;
   }
 
-  public static void awfbz(int typeToken, int methodToken, int fieldToken)
+  public static void BindMethod(int typeToken, int methodToken, int fieldToken)
   {
     typeToken ^= 190375064;
     methodToken ^= 1737098199;
     fieldToken ^= 1580788798;
-    RuntimeTypeHandle runtimeTypeHandle = alowh.moduleHandle.ResolveTypeHandle(typeToken);
-    RuntimeMethodHandle runtimeMethodHandle = alowh.moduleHandle.ResolveMethodHandle(methodToken);
-    FieldInfo fieldFromHandle = FieldInfo.GetFieldFromHandle(alowh.moduleHandle.ResolveFieldHandle(fieldToken));
+    RuntimeTypeHandle runtimeTypeHandle = moduleHandle.ResolveTypeHandle(typeToken);
+    RuntimeMethodHandle runtimeMethodHandle = moduleHandle.ResolveMethodHandle(methodToken);
+    FieldInfo fieldFromHandle = FieldInfo.GetFieldFromHandle(moduleHandle.ResolveFieldHandle(fieldToken));
     Type type = Type.GetTypeFromHandle(runtimeTypeHandle);
     MethodInfo methodInfo = (MethodInfo)MethodBase.GetMethodFromHandle(runtimeMethodHandle);
-    alowh.BindMethod(fieldFromHandle, type, methodInfo);
+    BindMethod(fieldFromHandle, type, methodInfo);
   }
 
-  public static void awfcb(int typeToken, int methodToken, int fieldToken)
+  public static void BindConstructor(int typeToken, int methodToken, int fieldToken)
   {
     typeToken ^= 190375064;
     methodToken ^= 1979299079;
     fieldToken ^= 1580788798;
-    RuntimeTypeHandle runtimeTypeHandle = alowh.moduleHandle.ResolveTypeHandle(typeToken);
-    RuntimeMethodHandle runtimeMethodHandle = alowh.moduleHandle.ResolveMethodHandle(methodToken);
-    FieldInfo fieldFromHandle = FieldInfo.GetFieldFromHandle(alowh.moduleHandle.ResolveFieldHandle(fieldToken));
+    RuntimeTypeHandle runtimeTypeHandle = moduleHandle.ResolveTypeHandle(typeToken);
+    RuntimeMethodHandle runtimeMethodHandle = moduleHandle.ResolveMethodHandle(methodToken);
+    FieldInfo fieldFromHandle = FieldInfo.GetFieldFromHandle(moduleHandle.ResolveFieldHandle(fieldToken));
     Type type = Type.GetTypeFromHandle(runtimeTypeHandle);
     ConstructorInfo constructorInfo = (ConstructorInfo)MethodBase.GetMethodFromHandle(runtimeMethodHandle);
-    alowh.BindConstructor(fieldFromHandle, type, constructorInfo);
+    BindConstructor(fieldFromHandle, type, constructorInfo);
   }
 
   private static void BindMethod(FieldInfo field, Type delegateType, MethodInfo method)
@@ -392,7 +392,7 @@ internal class alowh
     DynamicMethod dynamicMethod = new DynamicMethod(string.Empty, method.ReturnType, parameterTypes, delegateType, true);
     ILGenerator ilgenerator = dynamicMethod.GetILGenerator();
     ilgenerator.Emit(OpCodes.Ldarg_0);
-    alowh.EmitLoadArguments(ilgenerator, 1, count);
+    EmitLoadArguments(ilgenerator, 1, count);
     ilgenerator.Emit(field.IsAssembly ? OpCodes.Callvirt : OpCodes.Call, method);
     ilgenerator.Emit(OpCodes.Ret);
     Delegate value = dynamicMethod.CreateDelegate(delegateType);
@@ -410,7 +410,7 @@ internal class alowh
     }
     DynamicMethod dynamicMethod = new DynamicMethod(string.Empty, constructor.DeclaringType, parameterTypes, delegateType, true);
     ILGenerator ilgenerator = dynamicMethod.GetILGenerator();
-    alowh.EmitLoadArguments(ilgenerator, 0, count);
+    EmitLoadArguments(ilgenerator, 0, count);
     ilgenerator.Emit(OpCodes.Newobj, constructor);
     ilgenerator.Emit(OpCodes.Ret);
     Delegate value = dynamicMethod.CreateDelegate(delegateType);
