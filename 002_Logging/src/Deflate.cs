@@ -1,3 +1,6 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
 using ValviRex.Core.Utilities;
 
 /// <summary>
@@ -6,28 +9,26 @@ using ValviRex.Core.Utilities;
 /// </summary>
 internal sealed class Deflate
 {
-    public Deflate() {
-    }
     /// <summary>
     /// Writes are collected in an 8192-byte buffer and sent to the encoder as blocks. Reading and
     /// seeking do nothing and return zero.
     /// </summary>
-    public sealed class CompressingStream : System.IO.Stream, System.IDisposable
+    public sealed class CompressingStream : Stream
     {
-        private System.IO.Stream baseStream;
+        private Stream baseStream;
         private bool leaveOpen;
         private bool isOpen;
-        private Deflate.BlockEncoder encoder;
+        private BlockEncoder encoder;
         private byte[] writeBuffer;
         private int writeBufferLength;
-        public System.IO.Stream BaseStream {
+        public Stream BaseStream {
             get {
                 return baseStream;
             }
         }
-        public CompressingStream(System.IO.Stream stream) : this(stream, false) {
+        public CompressingStream(Stream stream) : this(stream, false) {
         }
-        public CompressingStream(System.IO.Stream stream, bool leaveOpen) {
+        public CompressingStream(Stream stream, bool leaveOpen) {
             baseStream = stream;
             this.leaveOpen = leaveOpen;
             isOpen = true;
@@ -36,7 +37,7 @@ internal sealed class Deflate
             writeBuffer = new byte[8192];
             // The encoder gets the raw stream, not this wrapper, so its output goes straight to
             // the destination.
-            encoder = new Deflate.BlockEncoder(stream);
+            encoder = new BlockEncoder(stream);
         }
         public override bool CanSeek {
             get {
@@ -65,14 +66,14 @@ internal sealed class Deflate
             set {
             }
         }
-        public override long Seek(long offset, System.IO.SeekOrigin origin) {
+        public override long Seek(long offset, SeekOrigin origin) {
             return 0L;
         }
         public override void SetLength(long value) {
         }
         private void EnsureOpen() {
             if (!isOpen) {
-                throw new System.InvalidOperationException("Stream is closed.");
+                throw new InvalidOperationException("Stream is closed.");
             }
         }
         public override int Read(byte[] buffer, int offset, int count) {
@@ -94,14 +95,14 @@ internal sealed class Deflate
             // 4464.
             if (count >= 8192) {
                 int position = 0;
-                while (count - position > 32768) {
-                    encoder.WriteBlock(buffer, offset + position, 32768, false);
-                    position += 32768;
+                while (count - position > BlockEncoder.MaxBlockSize) {
+                    encoder.WriteBlock(buffer, offset + position, BlockEncoder.MaxBlockSize, false);
+                    position += BlockEncoder.MaxBlockSize;
                 }
                 encoder.WriteBlock(buffer, offset + position, count - position, false);
                 return;
             }
-            System.Array.Copy(buffer, offset, writeBuffer, writeBufferLength, count);
+            Array.Copy(buffer, offset, writeBuffer, writeBufferLength, count);
             writeBufferLength += count;
             // A full buffer is encoded at once, so the next small write starts with an empty
             // buffer.
@@ -163,9 +164,9 @@ internal sealed class Deflate
     public sealed class BlockEncoder
     {
         public const int MaxBlockSize = 32768;
-        private System.IO.Stream output;
-        private Deflate.BitWriter bitWriter;
-        private Deflate.Matcher matcher;
+        private Stream output;
+        private BitWriter bitWriter;
+        private Matcher matcher;
         /// <summary>
         /// These statics hold -1 until set. The getters then return the built-in value. Setting a
         /// value other than -1 changes the header bits of every encoder in the process.
@@ -175,7 +176,7 @@ internal sealed class Deflate
         private static int storedBlockType;
         private static int fixedBlockType;
         private static int dynamicBlockType;
-        public System.IO.Stream Output {
+        public Stream Output {
             get {
                 return output;
             }
@@ -235,35 +236,35 @@ internal sealed class Deflate
                 dynamicBlockType = value;
             }
         }
-        public BlockEncoder(System.IO.Stream stream) {
+        public BlockEncoder(Stream stream) {
             output = stream;
-            bitWriter = new Deflate.BitWriter(stream);
-            matcher = new Deflate.Matcher();
+            bitWriter = new BitWriter(stream);
+            matcher = new Matcher();
         }
         /// <summary>
         /// Relies on the TokenList layout. A literal or end-of-block symbol (value 256 or below)
         /// takes one Symbols entry. A match takes four Symbols entries: length code, length extra
         /// value, distance code and distance extra value. A match also takes two ExtraBits entries.
         /// </summary>
-        internal void CountFrequencies(Deflate.TokenList tokens, out int[] literalFrequencies, out int[] distanceFrequencies, out int extraBits) {
+        internal void CountFrequencies(TokenList tokens, out int[] literalFrequencies, out int[] distanceFrequencies, out int extraBits) {
             literalFrequencies = new int[286];
             distanceFrequencies = new int[30];
             extraBits = 0;
             int index = 0;
             int extraIndex = 0;
             while (index < tokens.Symbols.Count) {
-                ushort symbol = (ushort)tokens.Symbols[index];
+                ushort symbol = tokens.Symbols[index];
                 if (symbol <= 256) {
                     literalFrequencies[symbol]++;
                     index++;
                     continue;
                 }
                 literalFrequencies[symbol]++;
-                distanceFrequencies[(ushort)tokens.Symbols[index + 2]]++;
+                distanceFrequencies[tokens.Symbols[index + 2]]++;
                 index += 4;
                 // Extra bits do not depend on the table, so the same total is added to both the
                 // fixed and the dynamic cost.
-                extraBits = extraBits + (tokens.ExtraBits[extraIndex] + tokens.ExtraBits[extraIndex + 1]);
+                extraBits += tokens.ExtraBits[extraIndex] + tokens.ExtraBits[extraIndex + 1];
                 extraIndex += 2;
             }
         }
@@ -304,7 +305,7 @@ internal sealed class Deflate
             int[] literalFrequencies, distanceFrequencies;
             int extraBits;
             HuffmanCode[] literalCodes, distanceCodes;
-            Deflate.TokenList tokens = matcher.Tokenize(buffer, offset, count);
+            TokenList tokens = matcher.Tokenize(buffer, offset, count);
             // The end-of-block symbol must be counted so the dynamic table gives it a code.
             tokens.AddEndOfBlock();
             CountFrequencies(tokens, out literalFrequencies, out distanceFrequencies, out extraBits);
@@ -325,10 +326,10 @@ internal sealed class Deflate
             int fixedBits = HuffmanTables.CountFixedBits(literalFrequencies, distanceFrequencies) + extraBits;
             // Dynamic is only used if its body alone beats both fixed and stored. Only then is the
             // header cost computed, and dynamic must still win with the header added.
-            bool notDynamic = fixedBits <= dynamicBits || !(storedBits > dynamicBits);
+            bool notDynamic = fixedBits <= dynamicBits || storedBits <= dynamicBits;
             if (!notDynamic) {
                 int dynamicWithHeader = dynamicBits + DynamicHeaderBits(literalLengths, distanceLengths);
-                notDynamic = fixedBits <= dynamicWithHeader || !(storedBits > dynamicWithHeader);
+                notDynamic = fixedBits <= dynamicWithHeader || storedBits <= dynamicWithHeader;
             }
             // Stored is only chosen when dynamic lost and stored is cheaper than fixed. Otherwise
             // the fixed tables are used.
@@ -364,18 +365,18 @@ internal sealed class Deflate
         /// written before the reset.
         /// </summary>
         public void Reset() {
-            matcher = new Deflate.Matcher();
+            matcher = new Matcher();
         }
         /// <summary>
         /// Walks the same layout CountFrequencies reads. After each length or distance code, its
         /// extra value is written with the bit count stored in ExtraBits. If that count is zero,
         /// nothing extra is written.
         /// </summary>
-        private void WriteTokens(Deflate.TokenList tokens, HuffmanCode[] literalCodes, HuffmanCode[] distanceCodes) {
+        private void WriteTokens(TokenList tokens, HuffmanCode[] literalCodes, HuffmanCode[] distanceCodes) {
             int index = 0;
             int extraIndex = 0;
             while (index < tokens.Symbols.Count) {
-                int symbol = (ushort)tokens.Symbols[index];
+                int symbol = tokens.Symbols[index];
                 HuffmanCode code;
                 if (symbol <= 256) {
                     code = literalCodes[symbol];
@@ -386,14 +387,14 @@ internal sealed class Deflate
                 code = literalCodes[symbol];
                 bitWriter.WriteCode(code.Code, code.Length);
                 if (tokens.ExtraBits[extraIndex] > 0) {
-                    bitWriter.WriteBits((ushort)tokens.Symbols[index + 1], tokens.ExtraBits[extraIndex]);
+                    bitWriter.WriteBits(tokens.Symbols[index + 1], tokens.ExtraBits[extraIndex]);
                 }
                 index += 2;
                 extraIndex++;
-                code = distanceCodes[(ushort)tokens.Symbols[index]];
+                code = distanceCodes[tokens.Symbols[index]];
                 bitWriter.WriteCode(code.Code, code.Length);
                 if (tokens.ExtraBits[extraIndex] > 0) {
-                    bitWriter.WriteBits((ushort)tokens.Symbols[index + 1], tokens.ExtraBits[extraIndex]);
+                    bitWriter.WriteBits(tokens.Symbols[index + 1], tokens.ExtraBits[extraIndex]);
                 }
                 index += 2;
                 extraIndex++;
@@ -418,8 +419,8 @@ internal sealed class Deflate
                 distanceCount--;
             }
             int[] allLengths = new int[literalCount + distanceCount];
-            System.Array.Copy(literalLengths, 0, allLengths, 0, literalCount);
-            System.Array.Copy(distanceLengths, 0, allLengths, literalCount, distanceCount);
+            Array.Copy(literalLengths, 0, allLengths, 0, literalCount);
+            Array.Copy(distanceLengths, 0, allLengths, literalCount, distanceCount);
             int[] encoded = HuffmanTables.EncodeCodeLengths(allLengths, 0, allLengths.Length);
             // Symbols 16 and up are followed by their repeat value in the array. The value is
             // skipped so it is not counted as a symbol.
@@ -516,15 +517,13 @@ internal sealed class Deflate
     /// </summary>
     private sealed class MatchSettings
     {
-        public static readonly Deflate.MatchSettings Default;
+        public static readonly MatchSettings Default;
         public int GoodLength;
         public int MaxLazy;
         public int NiceLength;
         public int MaxChain;
         static MatchSettings() {
-            Default = new Deflate.MatchSettings() {GoodLength = 8, MaxLazy = 32, NiceLength = 128, MaxChain = 256};
-        }
-        public MatchSettings() {
+            Default = new MatchSettings() {GoodLength = 8, MaxLazy = 32, NiceLength = 128, MaxChain = 256};
         }
     }
     /// <summary>
@@ -532,21 +531,21 @@ internal sealed class Deflate
     /// </summary>
     private sealed class Matcher
     {
-        private Deflate.SlidingWindow window;
-        private Deflate.HashChain hashChain;
-        private Deflate.MatchSettings settings;
+        private SlidingWindow window;
+        private HashChain hashChain;
+        private MatchSettings settings;
         private int hashedPosition;
-        internal Deflate.MatchSettings Settings {
+        internal MatchSettings Settings {
             get {
                 return settings;
             }
         }
-        internal Matcher() : this(Deflate.MatchSettings.Default) {
+        internal Matcher() : this(MatchSettings.Default) {
         }
-        internal Matcher(Deflate.MatchSettings settings) {
+        internal Matcher(MatchSettings settings) {
             this.settings = settings;
-            window = new Deflate.SlidingWindow(65536);
-            hashChain = new Deflate.HashChain(32768);
+            window = new SlidingWindow(65536);
+            hashChain = new HashChain(32768);
             hashedPosition = 0;
         }
         public void Append(byte[] buffer, int offset, int count) {
@@ -566,8 +565,7 @@ internal sealed class Deflate
         /// The window holds 65536 bytes. When the next chunk would not fit, all but the last 32768
         /// bytes are dropped. Inputs are capped at 32768, so the chunk then fits.
         /// </summary>
-        public Deflate.TokenList Tokenize(byte[] buffer, int offset, int count) {
-            Deflate.TokenList result;
+        public TokenList Tokenize(byte[] buffer, int offset, int count) {
             if (window.Length + count > window.Capacity) {
                 int shift = window.Length - 32768;
                 window.Discard(shift);
@@ -587,14 +585,12 @@ internal sealed class Deflate
                 hashChain.InsertRange(window.Buffer, hashedPosition, start - hashedPosition);
             }
             if (Settings.NiceLength > 0) {
-                result = FindMatches(hashChain, window.Buffer, start, count, out hashedPosition);
-            } else {
-                result = LiteralsOnly(window.Buffer, start, count);
+                return FindMatches(hashChain, window.Buffer, start, count, out hashedPosition);
             }
-            return result;
+            return LiteralsOnly(window.Buffer, start, count);
         }
-        private Deflate.TokenList LiteralsOnly(byte[] data, int start, int count) {
-            Deflate.TokenList tokens = new Deflate.TokenList();
+        private TokenList LiteralsOnly(byte[] data, int start, int count) {
+            TokenList tokens = new TokenList();
             for (int i = 0; i < count; i++) {
                 tokens.AddLiteral(data[start + i]);
             }
@@ -604,16 +600,16 @@ internal sealed class Deflate
         /// Greedy matching with one step of lazy lookahead. Returns tokens for bytes start to start
         /// + count. Sets hashedUpTo to the first window index not inserted into the chain.
         /// </summary>
-        private Deflate.TokenList FindMatches(Deflate.HashChain chain, byte[] data, int start, int count, out int hashedUpTo) {
-            Deflate.TokenList tokens = new Deflate.TokenList();
-            Deflate.Matcher.Match? pending = null;
+        private TokenList FindMatches(HashChain chain, byte[] data, int start, int count, out int hashedUpTo) {
+            TokenList tokens = new TokenList();
+            Match? pending = null;
             int index = 0;
             // The hash reads three bytes, so the last two bytes of the chunk are never looked up.
             // They are emitted as literals below.
             while (index < count - 2) {
-                Deflate.HashChain.Candidates candidates = chain.Find(data, start + index);
+                HashChain.Candidates candidates = chain.Find(data, start + index);
                 if (candidates != null) {
-                    Deflate.Matcher.Match match;
+                    Match match;
                     if (pending.HasValue) {
                         match = pending.Value;
                         pending = null;
@@ -625,9 +621,9 @@ internal sealed class Deflate
                     // literal. The longer match is kept in pending and used on the next pass
                     // without searching again.
                     if (useMatch && index < count - 3 && match.Length < settings.MaxLazy) {
-                        Deflate.HashChain.Candidates nextCandidates = chain.Find(data, start + index + 1);
+                        HashChain.Candidates nextCandidates = chain.Find(data, start + index + 1);
                         if (nextCandidates != null) {
-                            Deflate.Matcher.Match nextMatch = FindLongestMatch(data, start, count, index + 1, nextCandidates, match.Length + 1);
+                            Match nextMatch = FindLongestMatch(data, start, count, index + 1, nextCandidates, match.Length + 1);
                             if (nextMatch.Length > match.Length) {
                                 pending = nextMatch;
                                 useMatch = false;
@@ -664,7 +660,7 @@ internal sealed class Deflate
         /// Returns Length 0 and Position -1 when no candidate reaches minLength. Lengths are capped
         /// at 258.
         /// </summary>
-        private Deflate.Matcher.Match FindLongestMatch(byte[] data, int start, int count, int position, Deflate.HashChain.Candidates candidates, int minLength) {
+        private Match FindLongestMatch(byte[] data, int start, int count, int position, HashChain.Candidates candidates, int minLength) {
             int chainLimit = settings.MaxChain;
             int bestLength = 0;
             int bestPosition = -1;
@@ -698,11 +694,11 @@ internal sealed class Deflate
                         chainLimit >>= 2;
                     }
                 }
-                if ((steps = steps + 1) >= chainLimit) {
+                if (++steps >= chainLimit) {
                     break;
                 }
             }
-            return new Deflate.Matcher.Match() {Length = bestLength, Position = bestPosition};
+            return new Match() {Length = bestLength, Position = bestPosition};
         }
         private struct Match
         {
@@ -735,14 +731,14 @@ internal sealed class Deflate
                 heads[i] = 65535;
             }
         }
-        internal Deflate.HashChain.Candidates Find(byte[] data, int index) {
+        internal HashChain.Candidates Find(byte[] data, int index) {
             int hash = Hash(data, index);
             if (heads[hash] == 65535) {
                 return null;
             }
             // Candidates farther back than the window are dropped, since they are out of reach.
             if (position - heads[hash] <= windowSize) {
-                return new Deflate.HashChain.Candidates(this, position - heads[hash]);
+                return new Candidates(this, position - heads[hash]);
             }
             return null;
         }
@@ -790,7 +786,7 @@ internal sealed class Deflate
         }
         internal sealed class Candidates
         {
-            private Deflate.HashChain owner;
+            private HashChain owner;
             private int distance;
             private int state;
             internal int Distance {
@@ -798,7 +794,7 @@ internal sealed class Deflate
                     return distance;
                 }
             }
-            internal Candidates(Deflate.HashChain owner, int distance) {
+            internal Candidates(HashChain owner, int distance) {
                 this.owner = owner;
                 this.distance = distance;
             }
@@ -851,11 +847,11 @@ internal sealed class Deflate
             length = 0;
         }
         public void Append(byte[] data, int offset, int count) {
-            System.Array.Copy(data, offset, buffer, length, count);
+            Array.Copy(data, offset, buffer, length, count);
             length += count;
         }
         public void Discard(int count) {
-            System.Array.Copy(buffer, count, buffer, 0, Length - count);
+            Array.Copy(buffer, count, buffer, 0, Length - count);
             length -= count;
         }
         public void Clear() {
@@ -868,10 +864,8 @@ internal sealed class Deflate
     public sealed class TokenList
     {
         internal int ByteCount;
-        internal System.Collections.Generic.List<ushort> Symbols = new System.Collections.Generic.List<ushort>();
-        internal System.Collections.Generic.List<ushort> ExtraBits = new System.Collections.Generic.List<ushort>();
-        public TokenList() {
-        }
+        internal List<ushort> Symbols = new List<ushort>();
+        internal List<ushort> ExtraBits = new List<ushort>();
         public void AddLiteral(byte value) {
             Symbols.Add(value);
             ByteCount++;
@@ -901,8 +895,8 @@ internal sealed class Deflate
     {
         private uint bitBuffer;
         private int bitCount;
-        private System.IO.Stream stream;
-        internal System.IO.Stream Stream {
+        private Stream stream;
+        internal Stream Stream {
             get {
                 return stream;
             }
@@ -916,7 +910,7 @@ internal sealed class Deflate
                 return (32 - bitCount) % 8;
             }
         }
-        internal BitWriter(System.IO.Stream stream) {
+        internal BitWriter(Stream stream) {
             this.stream = stream;
         }
         internal void WriteBit(bool value) {
