@@ -5,7 +5,7 @@ using ValviRex.Core.Utilities;
 
 internal sealed class Deflater
 {
-	public sealed class DeflateOutputStream : Stream, IDisposable
+	public sealed class DeflateOutputStream : Stream
 	{
 		private Stream baseStream;
 
@@ -96,10 +96,10 @@ internal sealed class Deflater
 			if (count >= 8192)
 			{
 				int written = 0;
-				while (count - written > 32768)
+				while (count - written > BlockEncoder.MaxBlockSize)
 				{
-					encoder.WriteBlock(buffer, offset + written, 32768, false);
-					written += 32768;
+					encoder.WriteBlock(buffer, offset + written, BlockEncoder.MaxBlockSize, false);
+					written += BlockEncoder.MaxBlockSize;
 				}
 				encoder.WriteBlock(buffer, offset + written, count - written, false);
 				return;
@@ -300,13 +300,13 @@ internal sealed class Deflater
 			// different rates.
 			while (index < tokens.Symbols.Count)
 			{
-				ushort symbol = (ushort)tokens.Symbols[index];
+				ushort symbol = tokens.Symbols[index];
 				// Values above 256 are length codes, so 256 itself (end-of-block) is counted as a
 				// plain symbol.
 				if (symbol > 256)
 				{
 					literalCounts[symbol]++;
-					distanceCounts[(ushort)tokens.Symbols[index + 2]]++;
+					distanceCounts[tokens.Symbols[index + 2]]++;
 					index += 4;
 					extraBits += tokens.ExtraBitCounts[extraIndex] + tokens.ExtraBitCounts[extraIndex + 1];
 					extraIndex += 2;
@@ -432,7 +432,7 @@ internal sealed class Deflater
 			int extraIndex = 0;
 			while (index < tokens.Symbols.Count)
 			{
-				int symbol = (ushort)tokens.Symbols[index];
+				int symbol = tokens.Symbols[index];
 				if (symbol <= 256)
 				{
 					HuffmanCode literalCode = literalCodes[symbol];
@@ -446,15 +446,15 @@ internal sealed class Deflater
 				// still skipped by the index += 2 below.
 				if (tokens.ExtraBitCounts[extraIndex] > 0)
 				{
-					writer.WriteBits((ushort)tokens.Symbols[index + 1], tokens.ExtraBitCounts[extraIndex]);
+					writer.WriteBits(tokens.Symbols[index + 1], tokens.ExtraBitCounts[extraIndex]);
 				}
 				index += 2;
 				extraIndex++;
-				HuffmanCode distanceCode = distanceCodes[(ushort)tokens.Symbols[index]];
+				HuffmanCode distanceCode = distanceCodes[tokens.Symbols[index]];
 				writer.WriteReversedBits(distanceCode.Code, distanceCode.Length);
 				if (tokens.ExtraBitCounts[extraIndex] > 0)
 				{
-					writer.WriteBits((ushort)tokens.Symbols[index + 1], tokens.ExtraBitCounts[extraIndex]);
+					writer.WriteBits(tokens.Symbols[index + 1], tokens.ExtraBitCounts[extraIndex]);
 				}
 				index += 2;
 				extraIndex++;
