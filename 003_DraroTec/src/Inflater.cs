@@ -6,13 +6,13 @@ sealed class Inflater
 {
     public static void Decompress(Stream input, Stream output)
     {
-        byte[] array = new byte[4096];
-        Inflater.Decoder decoder = new Inflater.Decoder(input);
+        byte[] buffer = new byte[4096];
+        Decoder decoder = new Decoder(input);
         int count;
         // A return of 0 means the last block has been fully decoded.
-        while (0 < (count = decoder.Read(array, 0, array.Length)))
+        while (0 < (count = decoder.Read(buffer, 0, buffer.Length)))
         {
-            output.Write(array, 0, count);
+            output.Write(buffer, 0, count);
         }
     }
 
@@ -32,7 +32,7 @@ sealed class Inflater
 
         public Decoder(Stream input)
         {
-            this.bitReader = new Inflater.BitReader(input);
+            this.bitReader = new BitReader(input);
         }
 
         public int Read(byte[] buffer, int offset, int count)
@@ -101,11 +101,11 @@ sealed class Inflater
             }
             else if (this.blockType == DynamicBlockType)
             {
-                HuffmanCode[] literalLengths;
-                HuffmanCode[] distanceLengths;
-                this.ReadDynamicTrees(this.bitReader, out literalLengths, out distanceLengths);
+                HuffmanCode[] literalCodes;
+                HuffmanCode[] distanceCodes;
+                this.ReadDynamicCodes(this.bitReader, out literalCodes, out distanceCodes);
                 this.storedBytesLeft = 0;
-                this.huffmanTrees = HuffmanTables.CreateTrees(literalLengths, distanceLengths);
+                this.huffmanTrees = HuffmanTables.CreateTrees(literalCodes, distanceCodes);
                 this.blockEnded = false;
             }
             else
@@ -235,7 +235,7 @@ sealed class Inflater
             }
         }
 
-        private static int DecodeSymbol(Inflater.BitReader reader, HuffmanNode node)
+        private static int DecodeSymbol(BitReader reader, HuffmanNode node)
         {
             // Leaves carry the symbol. A 1-bit follows One and a 0-bit follows Zero. Reaching
             // null means the bits match no code.
@@ -250,7 +250,7 @@ sealed class Inflater
             return node.Value;
         }
 
-        private static int ReadLength(Inflater.BitReader reader, int symbol)
+        private static int ReadLength(BitReader reader, int symbol)
         {
             int baseLength;
             int extraBits;
@@ -262,7 +262,7 @@ sealed class Inflater
             return baseLength;
         }
 
-        private static int ReadDistance(Inflater.BitReader reader, HuffmanNode tree)
+        private static int ReadDistance(BitReader reader, HuffmanNode tree)
         {
             int code = DecodeSymbol(reader, tree);
             int baseDistance = HuffmanTables.DistanceBase[code];
@@ -274,7 +274,7 @@ sealed class Inflater
             return baseDistance;
         }
 
-        private void ReadDynamicTrees(Inflater.BitReader reader, out HuffmanCode[] literalLengths, out HuffmanCode[] distanceLengths)
+        private void ReadDynamicCodes(BitReader reader, out HuffmanCode[] literalCodes, out HuffmanCode[] distanceCodes)
         {
             // Counts are 257-288 literal/length codes, 1-32 distance codes and 4-19 code-length
             // codes.
@@ -293,21 +293,21 @@ sealed class Inflater
             // Literal and distance lengths are read as one sequence, so a repeat may cross from
             // one set into the other.
             int[] lengths = ReadCodeLengths(reader, codeLengthTree, literalCount + distanceCount);
-            literalLengths = new HuffmanCode[literalCount];
+            literalCodes = new HuffmanCode[literalCount];
             for (int j = 0; j < literalCount; j++)
             {
-                literalLengths[j].Length = lengths[j];
+                literalCodes[j].Length = lengths[j];
             }
-            HuffmanTables.AssignCodes(literalLengths);
-            distanceLengths = new HuffmanCode[distanceCount];
+            HuffmanTables.AssignCodes(literalCodes);
+            distanceCodes = new HuffmanCode[distanceCount];
             for (int k = 0; k < distanceCount; k++)
             {
-                distanceLengths[k].Length = lengths[k + literalCount];
+                distanceCodes[k].Length = lengths[k + literalCount];
             }
-            HuffmanTables.AssignCodes(distanceLengths);
+            HuffmanTables.AssignCodes(distanceCodes);
         }
 
-        private static int[] ReadCodeLengths(Inflater.BitReader reader, HuffmanNode tree, int count)
+        private static int[] ReadCodeLengths(BitReader reader, HuffmanNode tree, int count)
         {
             int[] lengths = new int[count];
             for (int i = 0; i < count; i++)
@@ -357,7 +357,7 @@ sealed class Inflater
             return lengths;
         }
 
-        private Inflater.BitReader bitReader;
+        private BitReader bitReader;
 
         private HuffmanTrees huffmanTrees;
 
@@ -378,7 +378,7 @@ sealed class Inflater
         /// <summary>
         /// The window holds 32769 bytes, so a distance may equal that size.
         /// </summary>
-        private Inflater.SlidingWindow window = new Inflater.SlidingWindow(32769);
+        private SlidingWindow window = new SlidingWindow(32769);
 
         private int blockType = -1;
 

@@ -116,7 +116,7 @@ namespace CytaTro.Server.DraroTec
 
 					// Set null for empty text.
 					if (values[valueIndex] is string valueAsString
-						&& string.IsNullOrEmpty(((string)values[valueIndex]))
+						&& string.IsNullOrEmpty(valueAsString)
 						&& table.Columns[valueIndex].AllowDBNull)
 					{
 						values[valueIndex] = null;
@@ -329,7 +329,7 @@ namespace CytaTro.Server.DraroTec
 					// false.
 					result = bool.Parse(row[1]?.ToString() ?? "");
 				}
-				catch (Exception ex)
+				catch (Exception)
 				{
 					// The value can be assumed false when it cannot be read
 				}
@@ -348,7 +348,7 @@ namespace CytaTro.Server.DraroTec
 				{
 					result = int.Parse(row[1]?.ToString() ?? "");
 				}
-				catch (Exception ex)
+				catch (Exception)
 				{
 					// Something's wrong, we fail back to 0. Upstream this will make us use the request template to fill in the properties
 				}
@@ -367,7 +367,7 @@ namespace CytaTro.Server.DraroTec
 				{
 					result = row[1]?.ToString() ?? "";
 				}
-				catch (Exception ex)
+				catch (Exception)
 				{
 					// Something's wrong, we fail back to "". Upstream this will make us use the request template to fill in the properties
 				}

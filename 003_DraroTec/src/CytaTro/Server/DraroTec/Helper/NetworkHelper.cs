@@ -12,13 +12,13 @@ namespace CytaTro.Server.DraroTec.Helper
         public static List<string> GetLocalIPv4(NetworkInterfaceType type)
         {
             var ipAddrList = new List<string>();
-            var goodAIInertfaceCollection = NetworkInterface.GetAllNetworkInterfaces()
+            var activeInterfaces = NetworkInterface.GetAllNetworkInterfaces()
                 .Where(x => x.NetworkInterfaceType == type && x.OperationalStatus == OperationalStatus.Up);
 
-            if (goodAIInertfaceCollection == null || goodAIInertfaceCollection.Count() <= 0)
+            if (activeInterfaces == null || activeInterfaces.Count() <= 0)
                 return ipAddrList;
 
-            foreach (var item in goodAIInertfaceCollection)
+            foreach (var item in activeInterfaces)
             {
                 // Despite the method name, IPv6 addresses on the interface are also included.
                 var allipOnIfaceCollection = item.GetIPProperties().UnicastAddresses.Where(x => x.Address.AddressFamily == AddressFamily.InterNetwork || x.Address.AddressFamily == AddressFamily.InterNetworkV6);
