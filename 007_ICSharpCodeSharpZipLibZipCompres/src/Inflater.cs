@@ -1,10 +1,9 @@
 using System;
+using System.IO;
 using ValviRex.Core.Utilities;
 
 namespace ICSharpCode.SharpZipLib.Zip.Compression
 {
-    using io = System.IO;
-
     /// <summary>
     /// Decompresses block-structured compressed data. Each block starts with a
     /// final-block flag and a block type; stored, fixed-code and dynamic-code
@@ -15,7 +14,7 @@ namespace ICSharpCode.SharpZipLib.Zip.Compression
         /// <summary>
         /// Decompresses everything from <paramref name="input"/> into <paramref name="output"/>.
         /// </summary>
-        public static void Inflate(io.Stream input, io.Stream output)
+        public static void Inflate(Stream input, Stream output)
         {
             // A 4096-byte chunk bounds memory; the loop ends only when Read returns 0, which
             // happens once the final block has been fully drained.
@@ -29,10 +28,6 @@ namespace ICSharpCode.SharpZipLib.Zip.Compression
 
                 output.Write(buffer, 0, read);
             }
-        }
-
-        public Inflater()
-        {
         }
 
         /// <summary>
@@ -104,7 +99,7 @@ namespace ICSharpCode.SharpZipLib.Zip.Compression
 
             #region Constructors
 
-            public Decoder(io.Stream input)
+            public Decoder(Stream input)
             {
                 bitReader = new BitReader(input);
             }
@@ -223,7 +218,7 @@ namespace ICSharpCode.SharpZipLib.Zip.Compression
                 }
                 else
                 {
-                    throw new io.InvalidDataException("Unknown block type.");
+                    throw new InvalidDataException("Unknown block type.");
                 }
 
                 bitPosition = bitReader.BitPosition;
@@ -288,7 +283,7 @@ namespace ICSharpCode.SharpZipLib.Zip.Compression
                                 // written; otherwise GetBytes would read unwritten or wrapped
                                 // data.
                                 if (distance <= 0 || distance > window.Size || distance > window.TotalWritten)
-                                    throw new io.InvalidDataException("Invalid back-reference distance.");
+                                    throw new InvalidDataException("Invalid back-reference distance.");
 
                                 copyDistance = distance;
                                 copyRemaining = length;
@@ -311,7 +306,7 @@ namespace ICSharpCode.SharpZipLib.Zip.Compression
                 // overlapping match are not written yet. Example: distance 1, length 5 fetches 1
                 // byte and repeats it 5 times.
                 byte[] data = window.GetBytes(copyDistance, Math.Min(length, copyDistance));
-                count = count - length;
+                count -= length;
                 copyRemaining -= length;
 
                 // Each repeat is written back to the window, so the window keeps pace with the
@@ -319,13 +314,13 @@ namespace ICSharpCode.SharpZipLib.Zip.Compression
                 while (length > data.Length)
                 {
                     Array.Copy(data, 0, buffer, offset, data.Length);
-                    offset = offset + data.Length;
+                    offset += data.Length;
                     length -= data.Length;
                     window.Write(data, 0, data.Length);
                 }
 
                 Array.Copy(data, 0, buffer, offset, length);
-                offset = offset + length;
+                offset += length;
                 window.Write(data, 0, length);
             }
 
@@ -341,7 +336,7 @@ namespace ICSharpCode.SharpZipLib.Zip.Compression
                     node = reader.ReadBits(1) > 0 ? node.One : node.Zero;
 
                 if (node == null)
-                    throw new io.InvalidDataException("Invalid code in compressed data.");
+                    throw new InvalidDataException("Invalid code in compressed data.");
 
                 return node.Value;
             }
@@ -362,15 +357,14 @@ namespace ICSharpCode.SharpZipLib.Zip.Compression
                 // Symbols outside either table are rejected before they are used as indexes into
                 // the base and extra-bits tables.
                 if (symbol < 0 || symbol >= HuffmanTables.DistanceBase.Length || symbol >= HuffmanTables.DistanceExtraBits.Length)
-                    throw new io.InvalidDataException("Invalid distance symbol.");
+                    throw new InvalidDataException("Invalid distance symbol.");
 
                 int distance = HuffmanTables.DistanceBase[symbol];
                 int extraBits = HuffmanTables.DistanceExtraBits[symbol];
                 if (extraBits <= 0)
                     return distance;
 
-                int extra = reader.ReadBits(extraBits);
-                return distance + extra;
+                return distance + reader.ReadBits(extraBits);
             }
 
             private void ReadDynamicCodes(BitReader reader, out HuffmanCode[] literalCodes, out HuffmanCode[] distanceCodes)
@@ -424,7 +418,7 @@ namespace ICSharpCode.SharpZipLib.Zip.Compression
                         // Symbol 16 repeats the previous length 3..6 times, so it cannot be first,
                         // and it must not run past count.
                         if (i == 0 || i + repeat > count)
-                            throw new io.InvalidDataException("Invalid code length repeat.");
+                            throw new InvalidDataException("Invalid code length repeat.");
 
                         for (int j = 0; j < repeat; j++)
                             lengths[i + j] = lengths[i - 1];
@@ -437,7 +431,7 @@ namespace ICSharpCode.SharpZipLib.Zip.Compression
                     {
                         int zeros = reader.ReadBits(3) + 3;
                         if (i + zeros > count)
-                            throw new io.InvalidDataException("Invalid code length repeat.");
+                            throw new InvalidDataException("Invalid code length repeat.");
 
                         // Symbols 17 (3..10 zeros) and 18 (11..138 zeros) only move i forward,
                         // because the array already starts as zeros.
@@ -447,7 +441,7 @@ namespace ICSharpCode.SharpZipLib.Zip.Compression
                     {
                         int zeros = reader.ReadBits(7) + 11;
                         if (i + zeros > count)
-                            throw new io.InvalidDataException("Invalid code length repeat.");
+                            throw new InvalidDataException("Invalid code length repeat.");
 
                         i += zeros - 1;
                     }
@@ -470,11 +464,11 @@ namespace ICSharpCode.SharpZipLib.Zip.Compression
 
             private int bitCount;
 
-            private io.Stream stream;
+            private Stream stream;
 
             internal long BitPosition;
 
-            internal BitReader(io.Stream stream)
+            internal BitReader(Stream stream)
             {
                 this.stream = stream;
             }
