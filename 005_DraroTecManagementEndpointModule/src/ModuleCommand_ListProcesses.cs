@@ -52,7 +52,7 @@ namespace DraroTec.ManagementEndpoint.Module.Processes
             // The base handler runs first, so that arguments, provider and paging state are in
             // place before GetLimit, GetOffset and CommandProvider are read.
             base.HandleRequest(request, builder);
-            var returnInstancePath = false;
+            var lookUpOwner = false;
 
             // The value given for the owner argument is what decides whether each process owner is
             // looked up. Anything that Convert.ToBoolean cannot turn into a bool, a missing value
@@ -63,11 +63,11 @@ namespace DraroTec.ManagementEndpoint.Module.Processes
                 {
                     try
                     {
-                        returnInstancePath = Convert.ToBoolean(arg.GetValue(request));
+                        lookUpOwner = Convert.ToBoolean(arg.GetValue(request));
                     }
                     catch
                     {
-                        returnInstancePath = false;
+                        lookUpOwner = false;
                     }
                 }
             }
@@ -140,11 +140,11 @@ namespace DraroTec.ManagementEndpoint.Module.Processes
             // Windows.
             if (this.CommandProvider == "auto" || RoyalManagementEndpointModuleCIMAdapter.CheckCIMWin32Provider())
             {
-                cnt = this.ListProcessesCIMWin32(wmiQuery, request, builder, limit, returnInstancePath);
+                cnt = this.ListProcessesCIMWin32(wmiQuery, request, builder, limit, lookUpOwner);
             }
             else
             {
-                cnt = this.ListProcessesCIMLegacy(wmiQuery, request, builder, limit, returnInstancePath);
+                cnt = this.ListProcessesCIMLegacy(wmiQuery, request, builder, limit, lookUpOwner);
             }
             
             // The status carries the count returned by the list method, which includes skipped
@@ -152,7 +152,7 @@ namespace DraroTec.ManagementEndpoint.Module.Processes
             builder.SetStatus(cnt);
         }
 
-        private int ListProcessesCIMWin32(string wmiQuery, DraroTecRequest request, ResponseBuilder builder, long limit, bool returnInstancePath)
+        private int ListProcessesCIMWin32(string wmiQuery, DraroTecRequest request, ResponseBuilder builder, long limit, bool lookUpOwner)
         {
             CimSession session = RoyalManagementEndpointModuleCIMAdapter.GetCimSessionFromRequest(request);
 
@@ -245,18 +245,18 @@ namespace DraroTec.ManagementEndpoint.Module.Processes
                     var writeTransferCount = proc.CimInstanceProperties["WriteTransferCount"].Value as UInt64?;
 
                     // Without the owner lookup, the "Path" column stays "" in every row.
-                    string path = "";
+                    string owner = "";
 
-                    if (returnInstancePath)
+                    if (lookUpOwner)
                     {
                         // The owner lookup makes one extra method call per process, which costs a
                         // remote round trip for each emitted row.
-                        path = this.GetProcessOwnerLegacy(session, proc);
+                        owner = this.GetProcessOwner(session, proc);
                     }
 
                     // The argument order must match the AddPropertyInformationEntry calls in
                     // HandleRequest exactly, 47 values for 47 columns. name is passed twice
-                    // because "Name" is declared twice, first and sixteenth. path fills the "Path"
+                    // because "Name" is declared twice, first and sixteenth. owner fills the "Path"
                     // column and serverName fills "ServerName".
                     builder.AddListEntry(
                         name,
@@ -279,7 +279,7 @@ namespace DraroTec.ManagementEndpoint.Module.Processes
                         osName,
                         otherOperationCount,
                         otherTransferCount,
-                        path,
+                        owner,
                         pageFaults,
                         pageFileUsage,
                         parentProcessId,
@@ -317,7 +317,7 @@ namespace DraroTec.ManagementEndpoint.Module.Processes
             return offset;
         }
 
-        private string GetProcessOwnerLegacy(CimSession session, CimInstance proc)
+        private string GetProcessOwner(CimSession session, CimInstance proc)
         {
             // outParams is declared outside the try so that the catch can still report the
             // method's return value if the call completed but reading its outputs failed.
@@ -355,7 +355,7 @@ namespace DraroTec.ManagementEndpoint.Module.Processes
 
         }
 
-        private int ListProcessesCIMLegacy(string wmiQuery, DraroTecRequest request, ResponseBuilder builder, long limit, bool returnInstancePath)
+        private int ListProcessesCIMLegacy(string wmiQuery, DraroTecRequest request, ResponseBuilder builder, long limit, bool lookUpOwner)
         {
             // System.Management only works on Windows, so other platforms fail here before any
             // query is built.
@@ -452,12 +452,12 @@ namespace DraroTec.ManagementEndpoint.Module.Processes
                         var writeOperationCount = obj["WriteOperationCount"] as UInt64?;
                         var writeTransferCount = obj["WriteTransferCount"] as UInt64?;
 
-                        string path = "";
+                        string owner = "";
 
-                        if (returnInstancePath)
+                        if (lookUpOwner)
                         {
                             // If obj is not a ManagementObject, the cast yields null.
-                            path = this.ExtractProcessPathLegacy(obj as ManagementObject);
+                            owner = this.GetProcessOwnerLegacy(obj as ManagementObject);
                         }
 
                         builder.AddListEntry(
@@ -481,7 +481,7 @@ namespace DraroTec.ManagementEndpoint.Module.Processes
                             osName,
                             otherOperationCount,
                             otherTransferCount,
-                            path,
+                            owner,
                             pageFaults,
                             pageFileUsage,
                             parentProcessId,
@@ -536,7 +536,7 @@ namespace DraroTec.ManagementEndpoint.Module.Processes
             return cnt;
         }
 
-        private string ExtractProcessPathLegacy(ManagementObject obj)
+        private string GetProcessOwnerLegacy(ManagementObject obj)
         {
             // The same Windows check as the legacy list, repeated because this method is reachable
             // on its own.

@@ -16,14 +16,14 @@ namespace DraroTec.ManagementEndpoint.Module.Helper
                 "$1 $2", RegexOptions.Compiled).Trim();
         }
 
-        public static string GetUserFromString(this string x)
+        public static string GetUserFromString(this string userName)
         {
-            if (x.Contains("\\"))
-                return x.Split('\\')[1];
-            else if (x.Contains("@"))
-                return x.Split('@')[0];
+            if (userName.Contains("\\"))
+                return userName.Split('\\')[1];
+            else if (userName.Contains("@"))
+                return userName.Split('@')[0];
 
-            return x;
+            return userName;
         }
     }
 }

@@ -10,10 +10,10 @@ namespace DraroTec.ManagementEndpoint.Module.Helper
             if (CIM_DateTime != null && CIM_DateTime.IndexOf('.') == -1)
                 throw new ArgumentException("Illegal use of method. CIM_DATETIME doesn't contain a dot." + CIM_DateTime);
 
-            string year = CIM_DateTime.Substring(0, 21);
+            string dateTime = CIM_DateTime.Substring(0, 21);
             string timeZoneOffset = CIM_DateTime.Substring(21, 4);
 
-            DateTime dt = DateTime.ParseExact(year, "yyyyMMddHHmmss.ffffff", null);
+            DateTime dt = DateTime.ParseExact(dateTime, "yyyyMMddHHmmss.ffffff", null);
             dt = DateTime.SpecifyKind(dt, DateTimeKind.Utc);
 
             return dt;
@@ -25,9 +25,7 @@ namespace DraroTec.ManagementEndpoint.Module.Helper
         /// </summary>
         public static DateTime ParseCIM_DateTime2(string input)
         {
-            DateTime parsedDate = ManagementDateTimeConverter.ToDateTime(input);
-
-            return parsedDate;
+            return ManagementDateTimeConverter.ToDateTime(input);
         }
     }
 }
